@@ -1,0 +1,10 @@
+using UnityEngine;
+
+public class CampaignCompleteMenuController : MenuController
+{
+    public void Back()
+    {
+        MenuManager.Instance.CloseMenu();
+        MenuManager.Instance.OpenMenu(MenuType.Main);
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class CampaignMenuController : MenuController
+{
+    public void Back(){
+        MenuManager.Instance.CloseMenu();
+    }
+}

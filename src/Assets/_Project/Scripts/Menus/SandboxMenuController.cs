@@ -1,0 +1,7 @@
+public class SandboxMenuController : MenuController
+{
+    public void Back()
+    {
+        MenuManager.Instance.CloseMenu();
+    }
+}
