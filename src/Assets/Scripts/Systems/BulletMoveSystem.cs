@@ -402,7 +402,7 @@ public class BulletMoveSystem : JobComponentSystem
                         if (math.distance(explosionCenter , CameraPosition) < 150)
                         {
                                 Sound3D soundData = new Sound3D();
-                                soundData.SoundType = (int) SoundCategory.ExplosionNoise;
+                                soundData.SoundType = (int) E_SoundType.ExplosionNoise;
                                 soundData.WorldPosition = explosionCenter;
                                 soundData.UnitType = (int)UnitType.Invalid;
                                 SoundsToPlay.Enqueue(soundData);

@@ -19,7 +19,7 @@ public class UIStartBattleButton : MonoBehaviour
 
     private void Update()
     {
-        if (BattleController.Instance.GameState == BattleController.GameStatus.Setup)
+        if (BattleController.Instance.GameState == GameState.BattleSetup)
         {
             bool isBabySpawned = SpawnManager.Instance.IsBabySpawned();
             bool areZombiesSpawned = BattleController.Instance.NbZombiesSpawned > 0;

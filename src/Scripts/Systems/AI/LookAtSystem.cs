@@ -1,4 +1,5 @@
 using Unity.Entities;
+using Unity.Collections;
 using Unity.Burst;
 using Unity.Mathematics;
 using Unity.Jobs;

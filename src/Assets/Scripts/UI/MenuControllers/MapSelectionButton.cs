@@ -11,7 +11,7 @@ public class MapSelectionButton : MonoBehaviour
     #region Unity Methods
     private void OnEnable()
     {
-        var button = GetComponent<SimpleButton>();
+        var button = GetComponent<SelectableButton>();
 
         button.ButtonText.text = CampaignManager.Instance.GetMapDisplayName(MapIndex);
 

@@ -109,7 +109,7 @@ public class SpawnManager : MonoBehaviour
 
     private void Update()
     {
-        if (BattleController.Instance.GameState != GameState.SpawnPhase || !_spawnToolActive)
+        if (BattleController.Instance.GameState != GameState.BattleSetup || !_spawnToolActive)
         {
             return;
         }

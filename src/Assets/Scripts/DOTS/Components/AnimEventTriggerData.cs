@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct AnimEventTriggerData : IComponentData
+{
+    public bool AttackHitTriggered;
+}

@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct AnimTriggerData : IComponentData
+{
+    public bool TriggerAttack;
+}

@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct BarricadeTypeFilterData : ISharedComponentData
+{
+    public int BarricadeType;
+}

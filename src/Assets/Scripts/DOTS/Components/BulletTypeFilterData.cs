@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct BulletTypeFilterData : ISharedComponentData
+{
+    public int BulletType;
+}

@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct DeathCountData : IComponentData
+{
+    public bool DeathCounted;
+}

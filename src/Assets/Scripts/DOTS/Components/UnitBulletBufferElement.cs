@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct UnitBulletBufferElement : IBufferElementData
+{
+    public Entity Value;
+}

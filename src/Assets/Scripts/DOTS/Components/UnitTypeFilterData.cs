@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct UnitTypeFilterData : ISharedComponentData
+{
+    public int UnitType;
+}

@@ -1,0 +1,8 @@
+using Unity.Entities;
+
+namespace DataOrientedDataHolder
+{
+    public class SimpleMeshRenderingDataWrapper : SharedComponentDataProxy<SimpleMeshRenderingData>
+    {
+    }
+}

@@ -1,0 +1,5 @@
+public enum BulletType
+{
+    Bullet_9mm,
+    Rocket
+}

@@ -1,0 +1,5 @@
+public enum EndGameType
+{
+    AllZombiesKilled,
+    AllHumansKilled
+}

@@ -1,0 +1,11 @@
+public enum MenuType
+{
+    None,
+    Loading,
+    Main,
+    Campaign,
+    Sandbox,
+    Options,
+    Pause,
+    CampaignComplete
+}

@@ -1,0 +1,6 @@
+public enum SpawnToolType
+{
+    Character,
+    Barricade,
+    Baby
+}

@@ -1,0 +1,79 @@
+using System.Globalization;
+using UnityEngine;
+
+public class TimeManager : MonoBehaviour
+{
+    #region Singleton
+    [HideInInspector]
+    public static TimeManager Instance;
+
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        Instance = null;
+    }
+    #endregion
+
+    public float[] TimeSpeeds = { 0.25f, 0.5f, 1f, 2f, 4f };
+    public int NormalTimeSpeedIndex = 2;
+
+    private int _currentTimeSpeedIndex;
+
+    public bool CanSpeedUp => _currentTimeSpeedIndex < TimeSpeeds.Length - 1;
+
+    private void Start()
+    {
+        ResetNormalTimeSpeed();
+    }
+
+    public void DecreaseTimeSpeed()
+    {
+        if (_currentTimeSpeedIndex > 0)
+        {
+            _currentTimeSpeedIndex--;
+            ApplyTimeSpeed();
+        }
+    }
+
+    public void IncreaseTimeSpeed()
+    {
+        if (CanSpeedUp)
+        {
+            _currentTimeSpeedIndex++;
+            ApplyTimeSpeed();
+        }
+    }
+
+    public void SetGlobalPause()
+    {
+        Time.timeScale = 0f;
+    }
+
+    public void UnsetGlobalPause()
+    {
+        Time.timeScale = TimeSpeeds[_currentTimeSpeedIndex];
+    }
+
+    public void FreezeTimeBattleEnd()
+    {
+        Time.timeScale = 0f;
+    }
+
+    public void ResetNormalTimeSpeed()
+    {
+        _currentTimeSpeedIndex = NormalTimeSpeedIndex;
+        ApplyTimeSpeed();
+    }
+
+    private void ApplyTimeSpeed()
+    {
+        Time.timeScale = TimeSpeeds[_currentTimeSpeedIndex];
+        UIInBattleManager.Instance.TimeValueText.text = "x" + TimeSpeeds[_currentTimeSpeedIndex].ToString(CultureInfo.InvariantCulture);
+        UIInBattleManager.Instance.UpdateTimeControlSpeedUpTitle();
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class InstancedBarricadeDrawer : InstancedMeshDrawer
+{
+    public InstancedBarricadeDrawer(BarricadeRendererSystem.DataPerBarricadeType data, Mesh mesh, int drawerID)
+        : base(mesh, data.Material)
+    {
+    }
+}
