@@ -85,6 +85,9 @@ namespace UnityEngine
 
         public bool activeSelf => _activeSelf;
 
+        /// <summary>The first active object with that name.</summary>
+        public static GameObject Find(string name) => Engine.Objects.FirstOrDefault(o => o.name == name && o.activeInHierarchy);
+
         public bool activeInHierarchy => !_destroyed && !_isAsset && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value) => Engine.SetActive(this, value);
