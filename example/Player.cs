@@ -14,14 +14,13 @@ public static class Player
 
     public static bool IsShown(string name) => GameObject.Find(name) != null;
 
-    /// <summary>Points at a UI object for a frame, then clicks it.</summary>
+    /// <summary>Points at a UI object for a frame, then clicks it; what the click starts shows from the next frame.</summary>
     public static void Click(string name)
     {
         var target = Find(name);
         EventSystem.current.PointAt(target);
         Engine.Step();
         EventSystem.current.Click(target);
-        Engine.Step();
     }
 
     /// <summary>Moves the mouse off the UI, over a point of the world, for a frame.</summary>

@@ -84,13 +84,13 @@ namespace UnityEngine
 
             var destroy = ToDestroy.ToArray();
             ToDestroy.Clear();
-            foreach (var o in destroy) DestroyNow(o);
+            DestroyNow(destroy);
 
             if (_pendingScene != null)
             {
                 var sceneName = _pendingScene;
                 _pendingScene = null;
-                foreach (var go in Objects.Where(o => o.transform.parent == null && !o._persistent).ToArray()) DestroyNow(go);
+                DestroyNow(Objects.Where(o => o.transform.parent == null && !o._persistent).ToArray());
                 ActiveScene = sceneName;
                 Build(Scenes[sceneName]);
             }
@@ -105,7 +105,8 @@ namespace UnityEngine
         /// <summary>Destroys every object, the ECS world and the engine's state, as a fresh start of the program.</summary>
         public static void Reset()
         {
-            foreach (var go in Objects.Where(o => o.transform.parent == null).OrderBy(o => o._persistent).ToArray()) DestroyNow(go);
+            DestroyNow(Objects.Where(o => o.transform.parent == null && !o._persistent).ToArray());
+            DestroyNow(Objects.Where(o => o.transform.parent == null).ToArray());
             Objects.Clear();
             Behaviours.Clear();
             Coroutines.Clear();
@@ -224,14 +225,14 @@ namespace UnityEngine
             ToDestroy.Add(o);
         }
 
-        private static void DestroyNow(Object o)
+        /// <summary>As Unity unloads: every OnDisable first, then every OnDestroy.</summary>
+        private static void DestroyNow(IEnumerable<Object> targets)
         {
-            if (o is null || o._destroyed) return;
-            var go = o as GameObject ?? ((Component)o).gameObject;
-            var objects = Hierarchy(go).ToList();
+            var roots = targets.Where(o => o is object && !o._destroyed).Select(o => o as GameObject ?? ((Component)o).gameObject).Distinct().ToList();
+            var objects = roots.SelectMany(Hierarchy).Distinct().ToList();
             var behaviours = objects.SelectMany(x => x._components.OfType<MonoBehaviour>()).ToList();
             foreach (var b in behaviours) Disable(b);
-            foreach (var b in behaviours) if (b._awoken) Call(b, "OnDestroy");
+            foreach (var b in behaviours) if (b._awoken && !b._destroyed) Call(b, "OnDestroy");
             foreach (var x in objects)
             {
                 x._destroyed = true;
@@ -243,8 +244,11 @@ namespace UnityEngine
                 }
                 Objects.Remove(x);
             }
-            go.transform._parent?._children.Remove(go.transform);
-            go.transform._parent = null;
+            foreach (var go in roots)
+            {
+                go.transform._parent?._children.Remove(go.transform);
+                go.transform._parent = null;
+            }
         }
 
         private static void Call(MonoBehaviour b, string method)

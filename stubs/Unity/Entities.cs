@@ -75,6 +75,7 @@ namespace Unity.Entities
         private int _next = 1;
 
         public EntityQuery UniversalQuery => new EntityQuery(this, Type.EmptyTypes);
+        public EntityQuery CreateEntityQuery(params ComponentType[] componentTypes) => new EntityQuery(this, componentTypes.Select(c => c.Type).ToArray());
         public int EntityCount => _entities.Count;
 
         public void CompleteAllJobs() { }

@@ -40,16 +40,11 @@ namespace UnityEngine
             go.transform.root.gameObject._persistent = true;
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (var go in Engine.Objects.ToArray())
-            {
-                if (!go.activeInHierarchy) continue;
-                foreach (var c in go._components)
-                    if (c is T t) return t;
-            }
-            return null;
-        }
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+
+        /// <summary>The active objects of that type, in creation order.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object
+            => Engine.Objects.Where(go => go.activeInHierarchy).SelectMany(go => go._components.OfType<T>()).ToArray();
     }
 
     public sealed class GameObject : Object
