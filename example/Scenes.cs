@@ -209,12 +209,12 @@ public static class Scenes
         var camera = new GameObject("Main Camera", typeof(Camera), typeof(FlyCamera), typeof(PostProcessLayer), typeof(PostProcessingCameraController)) { tag = "MainCamera" };
         camera.transform.position = cameraStart.position;
         camera.transform.rotation = cameraStart.rotation;
-        new GameObject("CameraManager").AddComponent<CameraManager>().CameraStartPosition = cameraStart;
 
-        // Battle
+        // Battle (the spawn manager places the campaign's baby before the camera manager looks for it)
         new GameObject("BattleController").AddComponent<BattleController>().CampaignBudget = CampaignBudgets[mapIndex];
         new GameObject("PathfindingManager").AddComponent<PathfindingManager>().ObstacleLayerMask = 1 << ObstacleLayer;
         BuildSpawnManager(mapIndex);
+        new GameObject("CameraManager").AddComponent<CameraManager>().CameraStartPosition = cameraStart;
         BuildPrefabManagers();
         BuildParticleManager();
         new GameObject("TimeManager", typeof(TimeManager));

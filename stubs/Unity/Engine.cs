@@ -20,6 +20,7 @@ namespace UnityEngine
         private static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
         private static List<MonoBehaviour> _deferred;
         private static string _pendingScene;
+        private static int _pendingFrames;
         private static float _fixedAccumulator;
 
         /// <summary>Length of one frame in unscaled seconds.</summary>
@@ -86,7 +87,7 @@ namespace UnityEngine
             ToDestroy.Clear();
             DestroyNow(destroy);
 
-            if (_pendingScene != null)
+            if (_pendingScene != null && _pendingFrames-- <= 0)
             {
                 var sceneName = _pendingScene;
                 _pendingScene = null;
@@ -132,10 +133,12 @@ namespace UnityEngine
             Graphics.BeginFrame();
         }
 
-        internal static void RequestScene(string sceneName)
+        /// <summary>The scene loads at the end of this frame, or of a later one for an asynchronous load.</summary>
+        internal static void RequestScene(string sceneName, int framesLater)
         {
             if (!Scenes.ContainsKey(sceneName)) throw new ArgumentException($"Scene '{sceneName}' is not registered");
             _pendingScene = sceneName;
+            _pendingFrames = framesLater;
         }
 
         private static bool Alive(MonoBehaviour b) => !b._destroyed;

@@ -197,14 +197,17 @@ namespace UnityEngine.SceneManagement
         public string name;
     }
 
-    /// <summary>Loads take effect at the end of the frame, with the builder the host registered for the name.</summary>
+    /// <summary>
+    /// Loads take effect at the end of the frame (an asynchronous load one frame later), with the builder the host
+    /// registered for the name.
+    /// </summary>
     public static class SceneManager
     {
-        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Engine.RequestScene(sceneName);
+        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Engine.RequestScene(sceneName, 0);
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
-            Engine.RequestScene(sceneName);
+            Engine.RequestScene(sceneName, 1);
             return new AsyncOperation(sceneName);
         }
 
