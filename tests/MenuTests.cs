@@ -105,6 +105,26 @@ public class MenuTests : GameTest
     }
 
     [Fact]
+    public void AfterAMapChangeInSetupTheNewMapsBattleIsPlayedToItsEnd()
+    {
+        OpenSandboxMap();
+        Player.Click("MapSelectorButton");
+        Player.Click("MapSelectorMap1");
+        Engine.Steps(2);
+
+        // The second map's wall (x 240 to 252, z 250 to 252) hides the first zombie from the first revolver.
+        Place("Baby", "Baby", (258, 262));
+        Place("Humans", "H_Ranged_Revolver", (246, 254), (262, 255));
+        Place("Zombies", "Z_Walker_Hobo", (246, 247), (262, 248));
+        StartBattle();
+        Engine.Steps(3);
+        Assert.Equal(-1, Get<TargetData>(Humans.OrderBy(h => Get<UnitTransformData>(h).Position.x).First()).TargetEntityIndex);
+
+        Player.RunUntil(() => Player.IsShown("EndGamePanel"));
+        Assert.Equal(2, BattleController.Instance.NbZombiesDead);
+    }
+
+    [Fact]
     public void OptionsApplyAtOnceAndBackSavesThemForTheNextStart()
     {
         OpenSandboxMap();

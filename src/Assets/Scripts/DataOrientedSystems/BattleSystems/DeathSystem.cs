@@ -53,7 +53,7 @@ public class DeathSystem : JobComponentSystem
             return inputDeps;
         }
         
-        if (!_refInit)
+        if (!_refInit || !BattleController.Instance.HumanDeathQueue.IsCreated)
         {
             InitReferences();
         }

@@ -68,7 +68,7 @@ public class HumanTargetSystem : JobComponentSystem
 
         var handle = new HumanFindTargetJob()
         {
-            CostField = _costField,
+            CostField = PathfindingManager.Instance.CostField,
             CollisionMatrix = PathfindingManager.Instance.CollisionMatrix,
             AllAgentEntities = allEntities,
             AllAgentTransforms = allTransforms,
