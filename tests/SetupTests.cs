@@ -154,6 +154,18 @@ public class SetupTests : GameTest
         Assert.Equal("HUMANS: 1", Player.Text("HumansNBText"));
         Assert.Equal("$140", Player.Text("HumansTotalText"));
 
+        Player.Click("BarricadesTab");
+        Player.Click("Card_High_Crate");
+        Player.RightClickAt(Player.Cell(252, 250));
+        Assert.Single(Barricades);
+        Assert.Equal("$100", Player.Text("HumansTotalText"));
+
+        Place("Baby", "Baby", (258, 262));
+        Player.RightClickAt(Player.Cell(258, 262));
+        Engine.Step();
+        Assert.False(SpawnManager.Instance.IsBabySpawned());
+        Assert.False(Player.IsShown("BabyMarker"));
+
         Player.Click("ClearBarricadesButton");
         Assert.Empty(Barricades);
         Assert.Equal("$60", Player.Text("HumansTotalText"));

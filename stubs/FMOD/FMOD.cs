@@ -15,16 +15,13 @@ namespace FMOD.Studio
     {
         public string Path { get; }
         public bool IsPlaying { get; private set; }
-        public bool Released { get; private set; }
         public Dictionary<string, float> Parameters { get; } = new Dictionary<string, float>();
 
         internal EventInstance(string path) { Path = path; }
 
         public RESULT start() { IsPlaying = true; return RESULT.OK; }
         public RESULT stop(STOP_MODE mode) { IsPlaying = false; return RESULT.OK; }
-        public RESULT release() { Released = true; return RESULT.OK; }
         public RESULT setParameterByName(string name, float value, bool ignoreSeekSpeed = false) { Parameters[name] = value; return RESULT.OK; }
-        public RESULT set3DAttributes(Vector3 position) => RESULT.OK;
     }
 
     public class Bus
@@ -37,10 +34,8 @@ namespace FMOD.Studio
         internal Bus(string path) { Path = path; }
 
         public RESULT setMute(bool mute) { Muted = mute; return RESULT.OK; }
-        public RESULT setPaused(bool paused) { Paused = paused; return RESULT.OK; }
         public RESULT getPaused(out bool paused) { paused = Paused; return RESULT.OK; }
         public RESULT setVolume(float volume) { Volume = volume; return RESULT.OK; }
-        public RESULT getVolume(out float volume) { volume = Volume; return RESULT.OK; }
     }
 }
 

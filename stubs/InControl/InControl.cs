@@ -190,7 +190,6 @@ namespace InControl
         internal PlayerOneAxisAction(PlayerAction negative, PlayerAction positive) { _negative = negative; _positive = positive; }
         public float RawValue => _positive.RawValue - _negative.RawValue;
         public float Value => RawValue;
-        public bool IsPressed => RawValue != 0f;
         public bool WasPressed => _negative.WasPressed || _positive.WasPressed;
         public static implicit operator float(PlayerOneAxisAction action) => action.Value;
     }

@@ -132,7 +132,6 @@ namespace Unity.Jobs
     public struct JobHandle
     {
         public void Complete() { }
-        public bool IsCompleted => true;
         public static JobHandle CombineDependencies(JobHandle a, JobHandle b) => default;
         public static JobHandle CombineDependencies(Unity.Collections.NativeArray<JobHandle> handles) => default;
     }

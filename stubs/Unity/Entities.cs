@@ -47,7 +47,6 @@ namespace Unity.Entities
     {
         public Type Type;
         public static ComponentType ReadOnly<T>() => new ComponentType { Type = typeof(T) };
-        public static ComponentType ReadWrite<T>() => new ComponentType { Type = typeof(T) };
         public static implicit operator ComponentType(Type type) => new ComponentType { Type = type };
     }
 
@@ -141,7 +140,6 @@ namespace Unity.Entities
             => Data(entity).TryGetValue(typeof(T), out var v) ? (T)v : throw new ArgumentException($"{entity} has no {typeof(T).Name}");
 
         public void AddSharedComponentData<T>(Entity entity, T data) where T : struct, ISharedComponentData => Data(entity)[typeof(T)] = data;
-        public T GetSharedComponentData<T>(Entity entity) where T : struct, ISharedComponentData => (T)Data(entity)[typeof(T)];
 
         public DynamicBuffer<T> AddBuffer<T>(Entity entity) where T : struct, IBufferElementData
         {
@@ -180,7 +178,6 @@ namespace Unity.Entities
         internal bool IsEmptyIgnoreFilter => !_manager.Match(Types, null, null).Any();
 
         public void SetFilter<T>(T sharedComponent) where T : struct, ISharedComponentData { _filterType = typeof(T); _filter = sharedComponent; }
-        public void ResetFilter() { _filterType = null; _filter = null; }
         public int CalculateEntityCount() => Match().Count;
         public NativeArray<Entity> ToEntityArray(Allocator allocator) => new NativeArray<Entity>(Match().ToArray(), allocator);
 
@@ -191,21 +188,18 @@ namespace Unity.Entities
     public struct ComponentDataFromEntity<T> where T : struct, IComponentData
     {
         internal EntityManager _manager;
-        public bool Exists(Entity entity) => _manager.HasComponent<T>(entity);
         public T this[Entity entity] { get => _manager.GetComponentData<T>(entity); set => _manager.SetComponentData(entity, value); }
     }
 
     public struct BufferFromEntity<T> where T : struct, IBufferElementData
     {
         internal EntityManager _manager;
-        public bool Exists(Entity entity) => _manager.HasComponent<T>(entity);
         public DynamicBuffer<T> this[Entity entity] => _manager.GetBuffer<T>(entity);
     }
 
     [AttributeUsage(AttributeTargets.Class)] public class UpdateInGroupAttribute : Attribute { public Type GroupType; public UpdateInGroupAttribute(Type groupType) { GroupType = groupType; } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public class UpdateBeforeAttribute : Attribute { public Type SystemType; public UpdateBeforeAttribute(Type systemType) { SystemType = systemType; } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public class UpdateAfterAttribute : Attribute { public Type SystemType; public UpdateAfterAttribute(Type systemType) { SystemType = systemType; } }
-    [AttributeUsage(AttributeTargets.Class)] public class DisableAutoCreationAttribute : Attribute { }
 
     public abstract class ComponentSystemBase
     {
@@ -269,12 +263,6 @@ namespace Unity.Entities
         internal override void InternalUpdate() => OnUpdate(default);
     }
 
-    public abstract class ComponentSystem : ComponentSystemBase
-    {
-        protected abstract void OnUpdate();
-        internal override void InternalUpdate() => OnUpdate();
-    }
-
     public abstract class ComponentSystemGroup : ComponentSystemBase
     {
         internal readonly List<ComponentSystemBase> Systems = new List<ComponentSystemBase>();
@@ -301,8 +289,7 @@ namespace Unity.Entities
         private World()
         {
             var types = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
-                .Where(t => typeof(ComponentSystemBase).IsAssignableFrom(t) && !t.IsAbstract && !typeof(ComponentSystemGroup).IsAssignableFrom(t)
-                            && t.GetCustomAttribute<DisableAutoCreationAttribute>() == null)
+                .Where(t => typeof(ComponentSystemBase).IsAssignableFrom(t) && !t.IsAbstract && !typeof(ComponentSystemGroup).IsAssignableFrom(t))
                 .OrderBy(t => t.FullName).ToList();
             foreach (var groupType in new[] { typeof(SimulationSystemGroup), typeof(PresentationSystemGroup) })
             {
@@ -339,7 +326,6 @@ namespace Unity.Entities
         }
 
         public T GetExistingSystem<T>() where T : ComponentSystemBase => _systems.OfType<T>().FirstOrDefault();
-        public T GetOrCreateSystem<T>() where T : ComponentSystemBase => GetExistingSystem<T>();
 
         internal void UpdateGroup<T>() where T : ComponentSystemGroup => GetExistingSystem<T>().Update();
 

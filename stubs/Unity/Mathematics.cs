@@ -42,7 +42,6 @@ namespace Unity.Mathematics
         public int x, y;
         public int2(int x, int y) { this.x = x; this.y = y; }
         public static int2 operator -(int2 a, int2 b) => new int2(a.x - b.x, a.y - b.y);
-        public static int2 operator +(int2 a, int2 b) => new int2(a.x + b.x, a.y + b.y);
     }
 
     public struct quaternion
@@ -65,7 +64,6 @@ namespace Unity.Mathematics
         public static float3 normalize(float3 v) => v / length(v);
         public static float3 normalizesafe(float3 v) { float l = dot(v, v); return l > 1e-35f ? v / (float)Math.Sqrt(l) : float3.zero; }
         public static float3 lerp(float3 a, float3 b, float t) => a + (b - a) * t;
-        public static float lerp(float a, float b, float t) => a + (b - a) * t;
         public static float ceil(float f) => (float)Math.Ceiling(f);
         public static float min(float a, float b) => Math.Min(a, b);
         public static float radians(float degrees) => degrees * Mathf.Deg2Rad;

@@ -118,14 +118,11 @@ namespace UnityEngine
     public class Material : Object
     {
         public Color color = Color.white;
-        public Material() { }
-        public Material(Material source) { name = source.name; color = source.color; }
     }
 
     public class Renderer : Component
     {
         public Material material;
-        public bool enabled = true;
     }
 
     public class MeshRenderer : Renderer { }
@@ -157,10 +154,8 @@ namespace UnityEngine
         public float duration = 1f;
         private float _startTime;
         private bool _playing;
-        public int PlayCount { get; private set; }
 
-        public void Play() { _playing = true; _startTime = Time.time; PlayCount++; }
-        public void Stop() => _playing = false;
+        public void Play() { _playing = true; _startTime = Time.time; }
         public bool isPlaying => _playing && Time.time - _startTime < duration;
     }
 
@@ -185,17 +180,7 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
 
-    public class AsyncOperation
-    {
-        public bool isDone => Engine.ActiveScene == _scene;
-        private readonly string _scene;
-        internal AsyncOperation(string scene) { _scene = scene; }
-    }
-
-    public struct Scene
-    {
-        public string name;
-    }
+    public class AsyncOperation { }
 
     /// <summary>
     /// Loads take effect at the end of the frame (an asynchronous load one frame later), with the builder the host
@@ -208,10 +193,8 @@ namespace UnityEngine.SceneManagement
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
             Engine.RequestScene(sceneName, 1);
-            return new AsyncOperation(sceneName);
+            return new AsyncOperation();
         }
-
-        public static Scene GetActiveScene() => new Scene { name = Engine.ActiveScene };
     }
 }
 

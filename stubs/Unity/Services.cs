@@ -26,11 +26,9 @@ namespace UnityEngine
         private static float _mouseX, _mouseY, _scroll;
 
         public static Vector3 mousePosition { get; private set; }
-        public static Vector2 mouseScrollDelta => new Vector2(0, _scroll);
 
         public static bool GetKey(KeyCode key) => _keys.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _keys.Contains(key) && !_previousKeys.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !_keys.Contains(key) && _previousKeys.Contains(key);
         public static bool GetMouseButton(int button) => _buttons[button];
         public static bool GetMouseButtonDown(int button) => _buttons[button] && !_previousButtons[button];
         public static bool GetMouseButtonUp(int button) => !_buttons[button] && _previousButtons[button];
@@ -116,7 +114,6 @@ namespace UnityEngine
         public static int height { get; private set; } = 1080;
         public static bool fullScreen { get; set; } = true;
         public static Resolution[] resolutions => (Resolution[])Available.Clone();
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
 
         public static void SetResolution(int w, int h, bool full)
         {
@@ -133,7 +130,6 @@ namespace UnityEngine
         /// <summary>The product version, set by the host as the build would.</summary>
         public static string version { get; set; } = "1.0.0";
         public static int targetFrameRate { get; set; } = -1;
-        public static bool isPlaying => true;
         public static void Quit() => Engine.QuitRequested = true;
     }
 
@@ -215,9 +211,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static int LinesDrawn { get; private set; }
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
         public static void DrawLine(Vector3 start, Vector3 end, Color color) => LinesDrawn++;
     }
 }

@@ -94,17 +94,19 @@ namespace UnityEngine.EventSystems
 
         public bool IsPointerOverGameObject() => _pointed != null && _pointed.activeInHierarchy;
 
+        private static T[] Handlers<T>(GameObject target) => target.GetComponents<T>().Where(h => !(h is Behaviour b) || b.enabled).ToArray();
+
         public void PointAt(GameObject target)
         {
             if (_pointed == target) return;
             var data = new PointerEventData(this);
             if (_pointed != null)
-                foreach (var h in _pointed.GetComponents<IPointerExitHandler>()) h.OnPointerExit(data);
+                foreach (var h in Handlers<IPointerExitHandler>(_pointed)) h.OnPointerExit(data);
             _pointed = target;
             if (target != null && target.activeInHierarchy)
             {
                 data.pointerEnter = target;
-                foreach (var h in target.GetComponents<IPointerEnterHandler>()) h.OnPointerEnter(data);
+                foreach (var h in Handlers<IPointerEnterHandler>(target)) h.OnPointerEnter(data);
             }
         }
 
@@ -113,16 +115,8 @@ namespace UnityEngine.EventSystems
             PointAt(target);
             if (!target.activeInHierarchy) throw new InvalidOperationException($"'{target.name}' is not shown");
             var data = new PointerEventData(this) { pointerEnter = target };
-            foreach (var h in target.GetComponents<IPointerClickHandler>().OrderBy(h => h is UI.Button)) h.OnPointerClick(data);
+            foreach (var h in Handlers<IPointerClickHandler>(target).OrderBy(h => h is UI.Button)) h.OnPointerClick(data);
         }
-    }
-}
-
-namespace UnityEngine
-{
-    public static class ComponentListExtensions
-    {
-        public static T[] GetComponents<T>(this GameObject go) => go._components.OfType<T>().Where(c => !(c is Behaviour b) || b.enabled).ToArray();
     }
 }
 

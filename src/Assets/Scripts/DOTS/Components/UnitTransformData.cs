@@ -17,8 +17,5 @@ public struct UnitTransformData : IComponentData
         Forward = forward;
         SpawnedPosition = position;
         SpawnedForward = forward;
-        UnitType = 0;
-        Scale = 1f;
-        CurrentAnimIsLoopOrAnimEnded = true;
     }
 }
