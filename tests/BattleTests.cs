@@ -94,6 +94,21 @@ public class BattleTests : GameTest
     }
 
     [Fact]
+    public void AMeleeStrikeSharesItsDamageAmongTheZombiesInItsArc()
+    {
+        Place("Baby", "Baby", (258, 262));
+        Place("Humans", "H_Melee_Katana", (258, 240));
+        Place("Zombies", "Z_Walker_Hobo", (257, 236), (258, 236), (259, 236));
+        StartBattle();
+
+        Player.RunUntil(() => Zombies.Any(z => Get<HealthData>(z).HealthValue < 70), 1200);
+        var hurt = Zombies.Select(z => 70 - Get<HealthData>(z).HealthValue).Where(d => d > 0).OrderByDescending(d => d).ToArray();
+        Assert.True(hurt.Length >= 2, "one strike hurts several zombies");
+        Assert.Equal(70 + 40, hurt[0]);
+        Assert.Equal(40, hurt[1]);
+    }
+
+    [Fact]
     public void ZombiesAttackABarricadeInTheirWayUntilItFalls()
     {
         Place("Baby", "Baby", (258, 262));
@@ -267,5 +282,10 @@ public class CampaignBattleTests : GameTest
         Assert.Equal(6, Zombies.Length);
         Assert.Empty(Humans);
         Assert.Equal("$400", Player.Text("BudgetText"));
+
+        // The progression is kept for the next start.
+        Restart();
+        Player.Click("CampaignButton");
+        Assert.True(Player.Find("CampaignMap1").GetComponent<UnityEngine.UI.Button>().interactable);
     }
 }

@@ -196,9 +196,13 @@ public class MenuTests : GameTest
         Assert.Equal(5f, SettingsManager.Instance.RTSCameraTurnSpeed);
         Assert.Equal(0, QualitySettings.vSyncCount);
 
+        Widget<TMPro.TMP_Dropdown>("FPSCapDropdown").value = 0;
+        Assert.Equal(30, Application.targetFrameRate);
         Player.Click("ResetVideoButton");
         Assert.True(Widget<Toggle>("VSyncToggle").isOn);
         Assert.Equal(1, QualitySettings.vSyncCount);
+        Assert.Equal(-1, Application.targetFrameRate);
+        Assert.Equal("None", Widget<TMPro.TMP_Dropdown>("FPSCapDropdown").options[Widget<TMPro.TMP_Dropdown>("FPSCapDropdown").value].text);
         Assert.Equal(5f, SettingsManager.Instance.RTSCameraTurnSpeed);
 
         Player.Click("ResetControlsButton");

@@ -82,6 +82,17 @@ public class SetupTests : GameTest
     }
 
     [Fact]
+    public void AnEvenBrushFillsTheCellsAroundTheNearestIntersection()
+    {
+        Player.Click("ZombiesTab");
+        Player.Click("Card_Z_Walker_Hobo");
+        Player.Click("Brush2");
+        Player.LeftClickAt(new Vector3(258.1f, 0f, 240.2f));
+        Assert.Equal(new[] { (257, 239), (257, 240), (258, 239), (258, 240) },
+            Zombies.Select(z => ((int)Get<UnitTransformData>(z).SpawnedPosition.x, (int)Get<UnitTransformData>(z).SpawnedPosition.z)).OrderBy(c => c));
+    }
+
+    [Fact]
     public void TheRotateBrushKeysTurnTheCursor()
     {
         Place("Humans", "H_Melee_Baseball");
@@ -121,7 +132,13 @@ public class SetupTests : GameTest
     [Fact]
     public void TheBabyIsPlacedOnceAndMarked()
     {
-        Place("Baby", "Baby", (258, 262));
+        Place("Humans", "H_Melee_Baseball", (250, 262));
+        Place("Baby", "Baby", (235, 246), (250, 262));
+        Assert.False(SpawnManager.Instance.IsBabySpawned());
+        Assert.False(Player.IsShown("BabyMarker"));
+
+        Player.Click("ClearHumansButton");
+        Player.LeftClickAt(Player.Cell(258, 262));
         Assert.True(SpawnManager.Instance.IsBabySpawned());
         Assert.True(Player.IsShown("BabyMarker"));
 
@@ -228,8 +245,17 @@ public class CampaignSetupTests : GameTest
         Player.RunUntil(() => Player.Find("BudgetText").GetComponent<TextMeshProUGUI>().enabled);
         Assert.Equal("$150", Player.Text("BudgetText"));
 
-        // The map's zombies stay: a right click does not erase them in the campaign.
+        // The map's zombies and baby stay: a right click does not erase them in the campaign.
         Player.RightClickAt(Player.Cell(258, 236));
+        Player.RightClickAt(Player.Cell(258, 262));
+        Engine.Step();
         Assert.Equal(6, Zombies.Length);
+        Assert.True(SpawnManager.Instance.IsBabySpawned());
+
+        Place("Barricades", "High_Hesco", (250, 250), (251, 250));
+        Assert.Equal("$30", Player.Text("BudgetText"));
+        Player.Click("ClearBarricadesButton");
+        Player.Click("ClearHumansButton");
+        Assert.Equal("$300", Player.Text("BudgetText"));
     }
 }
