@@ -96,14 +96,12 @@ public class PathfindingManager : MonoBehaviour
 
         for (int cellID = 0; cellID < Consts.NBTOTALCELLSWORLD; cellID++)
         {
-            int x = cellID % CellHelpers.WorldCellAmountX;
-            int z = cellID / CellHelpers.WorldCellAmountX;
             bool nearObstacle = false;
             for (int dx = -1; dx <= 1 && !nearObstacle; dx++)
             {
                 for (int dz = -1; dz <= 1 && !nearObstacle; dz++)
                 {
-                    int neighbourID = PathfindingHelper.GetWorldCellIDFromCellIndex(x + dx, z + dz);
+                    int neighbourID = GetNeighbourID(cellID, new int2(dx, dz));
                     nearObstacle = neighbourID == -1 || CostField[neighbourID] == ObstacleCost;
                 }
             }
