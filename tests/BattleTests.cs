@@ -1,6 +1,5 @@
 using System.Linq;
 using FMODUnity;
-using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
 using Xunit;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Unity.Entities;
 using UnityEngine;
 using Xunit;

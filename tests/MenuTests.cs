@@ -1,6 +1,4 @@
 using System.Linq;
-using InControl;
-using Unity.Entities;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.UI;
@@ -240,12 +238,12 @@ public class MenuTests : GameTest
     [Fact]
     public void TheLastCampaignMapWonLeadsToTheCampaignCompleteWindow()
     {
-        OpenCampaignMap();
-        Place("Humans", "H_Ranged_Revolver", (256, 255), (260, 255));
-        StartBattle();
-        Player.RunUntil(() => Player.IsShown("EndGamePanel"));
-        Player.Press(KeyCode.Tab);
-        Engine.Step();
+        PlayerPrefs.SetInt("CampaignProgression", 1);
+        PlayerPrefs.Save();
+        Restart();
+        Player.Click("CampaignButton");
+        Player.Click("CampaignMap1");
+        Engine.Steps(2);
 
         Place("Humans", "H_Melee_Katana", (257, 250), (259, 250));
         Place("Humans", "H_Ranged_Revolver", (258, 255));

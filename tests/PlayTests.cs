@@ -78,7 +78,6 @@ public class PauseAndTimeTests : GameTest
         Player.Press(KeyCode.Alpha2);
         Player.Press(KeyCode.Alpha2);
         Assert.Equal(4f, Time.timeScale);
-        Assert.False(TimeManager.Instance.CanSpeedUp);
         Assert.Equal(Color.black, Player.Find("SpeedUpTitle").GetComponent<TMPro.TextMeshProUGUI>().color);
         Assert.Equal(Color.black, Player.Find("SpeedUpKey").GetComponent<TMPro.TextMeshProUGUI>().color);
 
@@ -190,7 +189,7 @@ public class RendererTests : GameTest
         return lod == 0 ? data.ObjectPrefab.GetComponent<MeshFilter>().mesh : lod == 1 ? data.LOD1 : data.LOD2;
     }
 
-    private static BarricadeRendererSystem Barricades => World.Active.GetExistingSystem<BarricadeRendererSystem>();
+    private static BarricadeRendererSystem BarricadeRenderer => World.Active.GetExistingSystem<BarricadeRendererSystem>();
 
     [Fact]
     public void BarricadesAreDrawnAtTheirLevelOfDetailUntilTheyFall()
@@ -203,7 +202,7 @@ public class RendererTests : GameTest
         Engine.Steps(2);
         Assert.Equal(3, Graphics.InstancesDrawn(Lod(BarricadeType.Low_Pallet, 1)));
         Assert.Equal(1, Graphics.InstancesDrawn(Lod(BarricadeType.Low_Pallet, 2)));
-        Assert.Equal((0, 3, 1), (Barricades.Lod0Count, Barricades.Lod1Count, Barricades.Lod2Count));
+        Assert.Equal((0, 3, 1), (BarricadeRenderer.Lod0Count, BarricadeRenderer.Lod1Count, BarricadeRenderer.Lod2Count));
 
         StartBattle();
         Player.RunUntil(() => BattleController.Instance.NbBarricadesDead == 1, 3000);

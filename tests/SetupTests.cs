@@ -1,6 +1,5 @@
 using System.Linq;
 using TMPro;
-using Unity.Entities;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;

@@ -15,26 +15,20 @@ namespace FMOD.Studio
     {
         public string Path { get; }
         public bool IsPlaying { get; private set; }
-        public Dictionary<string, float> Parameters { get; } = new Dictionary<string, float>();
 
         internal EventInstance(string path) { Path = path; }
 
         public RESULT start() { IsPlaying = true; return RESULT.OK; }
         public RESULT stop(STOP_MODE mode) { IsPlaying = false; return RESULT.OK; }
-        public RESULT setParameterByName(string name, float value, bool ignoreSeekSpeed = false) { Parameters[name] = value; return RESULT.OK; }
+        public RESULT setParameterByName(string name, float value, bool ignoreSeekSpeed = false) => RESULT.OK;
     }
 
     public class Bus
     {
-        public string Path { get; }
-        public bool Muted { get; private set; }
-        public bool Paused { get; private set; }
         public float Volume { get; private set; } = 1f;
 
-        internal Bus(string path) { Path = path; }
-
-        public RESULT setMute(bool mute) { Muted = mute; return RESULT.OK; }
-        public RESULT getPaused(out bool paused) { paused = Paused; return RESULT.OK; }
+        public RESULT setMute(bool mute) => RESULT.OK;
+        public RESULT getPaused(out bool paused) { paused = false; return RESULT.OK; }
         public RESULT setVolume(float volume) { Volume = volume; return RESULT.OK; }
     }
 }
@@ -63,7 +57,7 @@ namespace FMODUnity
 
         public static Bus GetBus(string path)
         {
-            if (!Buses.TryGetValue(path, out var bus)) Buses[path] = bus = new Bus(path);
+            if (!Buses.TryGetValue(path, out var bus)) Buses[path] = bus = new Bus();
             return bus;
         }
 

@@ -8,16 +8,9 @@ using UnityEngine;
 
 namespace InControl
 {
-    public enum Key
-    {
-        None, Escape, Tab, Space, Return, Backspace, Delete,
-        Key0, Key1, Key2, Key3, Key4, Key5, Key6, Key7, Key8, Key9,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        UpArrow, DownArrow, LeftArrow, RightArrow,
-        LeftShift, RightShift, LeftControl, RightControl, LeftAlt, RightAlt
-    }
+    public enum Key { None, Escape, Tab, A, C, D, E, I, P, Q, R, S, T, U, W, X, Y, Z, LeftShift, RightShift, LeftControl, LeftAlt }
 
-    public enum Mouse { None, LeftButton, RightButton, MiddleButton, NegativeX, PositiveX, NegativeY, PositiveY, NegativeScrollWheel, PositiveScrollWheel }
+    public enum Mouse { NegativeX, PositiveX, NegativeY, PositiveY }
 
     public abstract class BindingSource : IEquatable<BindingSource>
     {
@@ -44,15 +37,10 @@ namespace InControl
         public Key Control { get; }
         public KeyBindingSource(Key key) { Control = key; }
 
-        internal static KeyCode ToKeyCode(Key key) => key >= Key.Key0 && key <= Key.Key9 ? KeyCode.Alpha0 + (key - Key.Key0) : (KeyCode)Enum.Parse(typeof(KeyCode), key.ToString());
+        internal static KeyCode ToKeyCode(Key key) => (KeyCode)Enum.Parse(typeof(KeyCode), key.ToString());
+        internal static Key FromKeyCode(KeyCode code) => Enum.TryParse(code.ToString(), out Key key) ? key : Key.None;
 
-        internal static Key FromKeyCode(KeyCode code)
-        {
-            if (code >= KeyCode.Alpha0 && code <= KeyCode.Alpha9) return Key.Key0 + (code - KeyCode.Alpha0);
-            return Enum.TryParse(code.ToString(), out Key key) ? key : Key.None;
-        }
-
-        public override string Name => Control >= Key.Key0 && Control <= Key.Key9 ? ((int)(Control - Key.Key0)).ToString() : Control.ToString();
+        public override string Name => Control.ToString();
         internal override float GetValue() => Input.GetKey(ToKeyCode(Control)) ? 1f : 0f;
         internal override bool WasPressed() => Input.GetKeyDown(ToKeyCode(Control));
         internal override string Save() => "Key:" + Control;
@@ -65,31 +53,18 @@ namespace InControl
 
         public override string Name => Control switch
         {
-            Mouse.LeftButton => "Left Mouse Button", Mouse.RightButton => "Right Mouse Button", Mouse.MiddleButton => "Middle Mouse Button",
-            Mouse.NegativeX => "Mouse Left", Mouse.PositiveX => "Mouse Right", Mouse.NegativeY => "Mouse Down", Mouse.PositiveY => "Mouse Up",
-            Mouse.NegativeScrollWheel => "Mouse Wheel Down", _ => "Mouse Wheel Up"
+            Mouse.NegativeX => "Mouse Left", Mouse.PositiveX => "Mouse Right", Mouse.NegativeY => "Mouse Down", _ => "Mouse Up"
         };
 
         internal override float GetValue() => Control switch
         {
-            Mouse.LeftButton => Input.GetMouseButton(0) ? 1f : 0f,
-            Mouse.RightButton => Input.GetMouseButton(1) ? 1f : 0f,
-            Mouse.MiddleButton => Input.GetMouseButton(2) ? 1f : 0f,
             Mouse.NegativeX => Math.Max(0f, -Input.GetAxis("Mouse X")),
             Mouse.PositiveX => Math.Max(0f, Input.GetAxis("Mouse X")),
             Mouse.NegativeY => Math.Max(0f, -Input.GetAxis("Mouse Y")),
-            Mouse.PositiveY => Math.Max(0f, Input.GetAxis("Mouse Y")),
-            Mouse.NegativeScrollWheel => Math.Max(0f, -Input.GetAxis("Mouse ScrollWheel")),
-            _ => Math.Max(0f, Input.GetAxis("Mouse ScrollWheel")),
+            _ => Math.Max(0f, Input.GetAxis("Mouse Y")),
         };
 
-        internal override bool WasPressed() => Control switch
-        {
-            Mouse.LeftButton => Input.GetMouseButtonDown(0),
-            Mouse.RightButton => Input.GetMouseButtonDown(1),
-            Mouse.MiddleButton => Input.GetMouseButtonDown(2),
-            _ => false,
-        };
+        internal override bool WasPressed() => false;
 
         internal override string Save() => "Mouse:" + Control;
     }
@@ -123,7 +98,6 @@ namespace InControl
         }
 
         public float RawValue => _bindings.Count == 0 ? 0f : _bindings.Max(b => b.GetValue());
-        public float Value => RawValue;
         public bool IsPressed => RawValue > 0f;
         public bool WasPressed => _bindings.Any(b => b.WasPressed());
 

@@ -2,11 +2,10 @@
 // same data; IsCreated is false for default and after Dispose); jobs run on the calling thread when scheduled.
 using System;
 using System.Collections.Generic;
-using Unity.Jobs;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp, TempJob, Persistent }
 
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)] public class ReadOnlyAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public class WriteOnlyAttribute : Attribute { }
@@ -153,10 +152,7 @@ namespace Unity.Jobs
 
 namespace Unity.Jobs.LowLevel.Unsafe
 {
-    public static class JobsUtility
-    {
-        public const int MaxJobThreadCount = 1;
-    }
+    public static class JobsUtility { }
 }
 
 namespace Unity.Burst

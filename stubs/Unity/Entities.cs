@@ -209,13 +209,10 @@ namespace Unity.Entities
         public World World { get; internal set; }
         public EntityManager EntityManager => World.EntityManager;
 
-        protected virtual void OnCreate() { }
         protected virtual void OnStartRunning() { }
         protected virtual void OnStopRunning() { }
         protected virtual void OnDestroy() { }
         protected void OnDestroyManager() { }
-
-        internal void Create() => OnCreate();
 
         internal void Destroy()
         {
@@ -305,7 +302,6 @@ namespace Unity.Entities
                     _systems.Add(system);
                 }
             }
-            foreach (var s in _systems) s.Create();
         }
 
         private static IEnumerable<Type> Sort(List<Type> members)
@@ -390,14 +386,6 @@ namespace Unity.Entities
         internal abstract object BoxedValue { get; }
     }
 
-    /// <summary>A GameObject's component that EntityManager.Instantiate(GameObject) turns into component data.</summary>
-    public class ComponentDataProxy<T> : ComponentDataProxyBase where T : struct, IComponentData
-    {
-        public T Value;
-        internal override Type DataType => typeof(T);
-        internal override object BoxedValue => Value;
-    }
-
     /// <summary>A GameObject's component that EntityManager.Instantiate(GameObject) turns into shared component data.</summary>
     public class SharedComponentDataProxy<T> : ComponentDataProxyBase where T : struct, ISharedComponentData
     {
@@ -409,10 +397,10 @@ namespace Unity.Entities
 
 namespace Unity.Transforms
 {
-    public struct Translation : Unity.Entities.IComponentData { public Unity.Mathematics.float3 Value; }
+    public struct Translation : Unity.Entities.IComponentData { }
 }
 
 namespace Unity.Rendering
 {
-    public struct RenderMesh : Unity.Entities.ISharedComponentData { public UnityEngine.Mesh mesh; public UnityEngine.Material material; }
+    public struct RenderMesh : Unity.Entities.ISharedComponentData { }
 }

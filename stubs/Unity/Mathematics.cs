@@ -31,11 +31,7 @@ namespace Unity.Mathematics
         public float3 xyz => new float3(x, y, z);
     }
 
-    public struct Random
-    {
-        public uint state;
-        public Random(uint seed) { state = seed; }
-    }
+    public struct Random { }
 
     public struct int2
     {

@@ -162,12 +162,6 @@ namespace UnityEngine
         {
             if (coroutine != null) coroutine.Done = true;
         }
-
-        public void StopAllCoroutines()
-        {
-            foreach (var c in Engine.Coroutines)
-                if (c.Owner == (object)this) c.Done = true;
-        }
     }
 
     public sealed class Coroutine

@@ -23,15 +23,9 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public float distance;
-        public Collider collider;
-        public Transform transform => collider?.transform;
     }
 
-    public class Collider : Component
-    {
-        public bool enabled = true;
-    }
+    public class Collider : Component { }
 
     public class BoxCollider : Collider
     {
@@ -76,12 +70,12 @@ namespace UnityEngine
             bool found = false;
             foreach (var box in Colliders)
             {
-                if (!box.enabled || !box.gameObject.activeInHierarchy || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
+                if (!box.gameObject.activeInHierarchy || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
                 if (box.Intersect(ray, out float distance) && distance <= best)
                 {
                     best = distance;
                     found = true;
-                    hitInfo = new RaycastHit { point = ray.GetPoint(distance), distance = distance, collider = box };
+                    hitInfo = new RaycastHit { point = ray.GetPoint(distance) };
                 }
             }
             return found;
@@ -145,18 +139,13 @@ namespace UnityEngine
         }
 
         public static int InstancesDrawn(Mesh mesh) => Drawn.TryGetValue(mesh, out int n) ? n : 0;
-        public static int InstancesDrawnThisFrame => Drawn.Values.Sum();
         internal static void BeginFrame() => Drawn.Clear();
     }
 
     public class ParticleSystem : Component
     {
         public float duration = 1f;
-        private float _startTime;
-        private bool _playing;
-
-        public void Play() { _playing = true; _startTime = Time.time; }
-        public bool isPlaying => _playing && Time.time - _startTime < duration;
+        public void Play() { }
     }
 
     public class Animator : Behaviour
@@ -173,12 +162,11 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
     [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public class CreateAssetMenuAttribute : Attribute { public string fileName, menuName; }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public class AsyncOperation { }
 

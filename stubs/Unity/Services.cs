@@ -8,22 +8,13 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum KeyCode
-    {
-        None, Backspace, Tab, Return, Escape, Space, Delete,
-        Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        UpArrow, DownArrow, RightArrow, LeftArrow,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-        Mouse0, Mouse1, Mouse2
-    }
+    public enum KeyCode { None, Escape, Tab, Alpha1, Alpha2, A, C, D, E, I, P, Q, R, S, T, U, W, X, Y, Z, LeftShift, RightShift, LeftControl, LeftAlt }
 
     public static class Input
     {
         private static HashSet<KeyCode> _keys = new HashSet<KeyCode>(), _previousKeys = new HashSet<KeyCode>();
         private static bool[] _buttons = new bool[3], _previousButtons = new bool[3];
-        private static float _mouseX, _mouseY, _scroll;
+        private static float _mouseX, _mouseY;
 
         public static Vector3 mousePosition { get; private set; }
 
@@ -39,7 +30,6 @@ namespace UnityEngine
             {
                 case "Mouse X": return _mouseX;
                 case "Mouse Y": return _mouseY;
-                case "Mouse ScrollWheel": return _scroll;
                 default: throw new ArgumentException($"Input axis {axisName} is not set up");
             }
         }
@@ -49,7 +39,6 @@ namespace UnityEngine
         public static void SetMouseButton(int button, bool down) => _buttons[button] = down;
         public static void SetMousePosition(Vector3 position) => mousePosition = position;
         public static void SetMouseMovement(float x, float y) { _mouseX = x; _mouseY = y; }
-        public static void SetScroll(float scroll) => _scroll = scroll;
 
         internal static void EndFrame()
         {
@@ -63,7 +52,7 @@ namespace UnityEngine
             _previousKeys.Clear();
             _buttons = new bool[3];
             _previousButtons = new bool[3];
-            _mouseX = _mouseY = _scroll = 0;
+            _mouseX = _mouseY = 0;
             mousePosition = Vector3.zero;
         }
     }
@@ -182,10 +171,7 @@ namespace UnityEngine
         public TextAsset(string text) { this.text = text; }
     }
 
-    public class Sprite : Object
-    {
-        public string Path { get; internal set; }
-    }
+    public class Sprite : Object { }
 
     /// <summary>Reads Resources/ in the output folder.</summary>
     public static class Resources
@@ -198,7 +184,7 @@ namespace UnityEngine
             {
                 string file = System.IO.Path.Combine(root, path + ending);
                 if (!File.Exists(file)) continue;
-                Object asset = typeof(T) == typeof(Sprite) ? new Sprite { Path = file } : new TextAsset(File.ReadAllText(file));
+                Object asset = typeof(T) == typeof(Sprite) ? new Sprite() : new TextAsset(File.ReadAllText(file));
                 asset.name = System.IO.Path.GetFileNameWithoutExtension(file);
                 return asset as T;
             }
@@ -208,7 +194,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static int LinesDrawn { get; private set; }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) => LinesDrawn++;
+        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
     }
 }

@@ -42,27 +42,15 @@ namespace UnityEngine.Events
 
     public class UnityEvent : UnityEventBase
     {
-        private List<UnityAction> _listeners = new List<UnityAction>();
-        public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void AddPersistentListener(UnityAction call) => AddPersistent(call);
-        protected override void ClearRuntime() => _listeners = new List<UnityAction>();
-
-        public void Invoke()
-        {
-            InvokePersistent(null);
-            foreach (var l in _listeners.ToArray()) l();
-        }
+        protected override void ClearRuntime() { }
+        public void Invoke() => InvokePersistent(null);
     }
 
     public class UnityEvent<T0> : UnityEventBase
     {
         private List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
-        public void AddPersistentListener(UnityAction<T0> call) => AddPersistent(call);
         public void AddPersistentListener(UnityAction call) => AddPersistent(call);
         protected override void ClearRuntime() => _listeners = new List<UnityAction<T0>>();
 
@@ -78,7 +66,6 @@ namespace UnityEngine.EventSystems
 {
     public class PointerEventData
     {
-        public GameObject pointerEnter;
         public PointerEventData(EventSystem eventSystem) { }
     }
 
@@ -104,17 +91,14 @@ namespace UnityEngine.EventSystems
                 foreach (var h in Handlers<IPointerExitHandler>(_pointed)) h.OnPointerExit(data);
             _pointed = target;
             if (target != null && target.activeInHierarchy)
-            {
-                data.pointerEnter = target;
                 foreach (var h in Handlers<IPointerEnterHandler>(target)) h.OnPointerEnter(data);
-            }
         }
 
         public void Click(GameObject target)
         {
             PointAt(target);
             if (!target.activeInHierarchy) throw new InvalidOperationException($"'{target.name}' is not shown");
-            var data = new PointerEventData(this) { pointerEnter = target };
+            var data = new PointerEventData(this);
             foreach (var h in Handlers<IPointerClickHandler>(target).OrderBy(h => h is UI.Button)) h.OnPointerClick(data);
         }
     }
@@ -124,14 +108,9 @@ namespace UnityEngine.UI
 {
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
+        public Color normalColor, highlightedColor;
 
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f), pressedColor = new Color(0.78f, 0.78f, 0.78f),
-            selectedColor = new Color(0.96f, 0.96f, 0.96f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f), colorMultiplier = 1, fadeDuration = 0.1f
-        };
+        public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f) };
     }
 
     public class Graphic : MonoBehaviour
@@ -166,7 +145,6 @@ namespace UnityEngine.UI
         public class SliderEvent : UnityEvent<float> { }
         public SliderEvent onValueChanged = new SliderEvent();
         public float minValue = 0f, maxValue = 1f;
-        public bool wholeNumbers;
         private float _value;
 
         public float value
@@ -174,7 +152,7 @@ namespace UnityEngine.UI
             get => _value;
             set
             {
-                float v = Mathf.Clamp(wholeNumbers ? Mathf.RoundToInt(value) : value, minValue, maxValue);
+                float v = Mathf.Clamp(value, minValue, maxValue);
                 if (v == _value) return;
                 _value = v;
                 onValueChanged.Invoke(v);
@@ -206,8 +184,7 @@ namespace TMPro
     using UnityEngine;
     using UnityEngine.UI;
 
-    [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+    public enum FontStyles { Normal = 0, Strikethrough = 64 }
 
     public class TMP_Text : Graphic
     {

@@ -14,6 +14,25 @@ public class PathfindingManager : MonoBehaviour
     #region Singleton
     [HideInInspector]
     public static PathfindingManager Instance;
+
+    private void Awake()
+    {
+        Instance = this;
+
+        FlowField = new NativeArray<float3>(Consts.NBTOTALCELLSWORLD, Allocator.Persistent);
+        NavigationDebugSelectedUnitIndexes = new NativeList<int>(Allocator.Persistent);
+        InitCostField();
+        InitNearObstacleField();
+    }
+
+    private void OnDestroy()
+    {
+        CostField.Dispose();
+        FlowField.Dispose();
+        NearObstacleField.Dispose();
+        NavigationDebugSelectedUnitIndexes.Dispose();
+        Instance = null;
+    }
     #endregion
 
     private const int ObstacleCost = 255;
@@ -35,29 +54,6 @@ public class PathfindingManager : MonoBehaviour
     public NativeMultiHashMap<int, int> BarricadesMatrix;
     [HideInInspector]
     public NativeList<int> NavigationDebugSelectedUnitIndexes;
-
-    #region Unity Methods
-    private void Awake()
-    {
-        Instance = this;
-
-        FlowField = new NativeArray<float3>(Consts.NBTOTALCELLSWORLD, Allocator.Persistent);
-        NavigationDebugSelectedUnitIndexes = new NativeList<int>(Allocator.Persistent);
-        InitCostField();
-        InitNearObstacleField();
-    }
-
-    private void OnDestroy()
-    {
-        CostField.Dispose();
-        FlowField.Dispose();
-        NearObstacleField.Dispose();
-        NavigationDebugSelectedUnitIndexes.Dispose();
-        Instance = null;
-    }
-    #endregion Unity Methods
-
-
 
     #region Public Methods
     public void InitPathfindingForBattle()
@@ -121,20 +117,17 @@ public class PathfindingManager : MonoBehaviour
             integrationField[i] = float.MaxValue;
         }
 
-        var openCells = new PriorityQueue<int, float>();
+        var openCells = new Queue<int>();
         if (goalCellID > -1)
         {
             integrationField[goalCellID] = 0f;
-            openCells.Enqueue(goalCellID, 0f);
+            openCells.Enqueue(goalCellID);
         }
 
-        while (openCells.TryDequeue(out int cellID, out float distance))
+        while (openCells.Count > 0)
         {
-            if (distance > integrationField[cellID])
-            {
-                continue;
-            }
-
+            int cellID = openCells.Dequeue();
+            float distance = integrationField[cellID];
             foreach (int2 offset in GetWalkableOffsets(cellID))
             {
                 int neighbourID = GetNeighbourID(cellID, offset);
@@ -142,7 +135,7 @@ public class PathfindingManager : MonoBehaviour
                 if (CostField[neighbourID] != ObstacleCost && neighbourDistance < integrationField[neighbourID])
                 {
                     integrationField[neighbourID] = neighbourDistance;
-                    openCells.Enqueue(neighbourID, neighbourDistance);
+                    openCells.Enqueue(neighbourID);
                 }
             }
         }

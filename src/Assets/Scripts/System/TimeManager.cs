@@ -24,7 +24,13 @@ public class TimeManager : MonoBehaviour
 
     private int _currentTimeSpeedIndex;
 
-    public bool CanSpeedUp => _currentTimeSpeedIndex < TimeSpeeds.Length - 1;
+    public bool CanSpeedUp
+    {
+        get
+        {
+            return _currentTimeSpeedIndex < TimeSpeeds.Length - 1;
+        }
+    }
 
     private void Start()
     {

@@ -11,7 +11,7 @@ public struct UnitTransformData : IComponentData
     public float Scale;
     public bool CurrentAnimIsLoopOrAnimEnded;
 
-    public UnitTransformData(float3 position, float3 forward)
+    public UnitTransformData(float3 position, float3 forward) : this()
     {
         Position = position;
         Forward = forward;

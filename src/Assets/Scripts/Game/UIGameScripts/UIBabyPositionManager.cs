@@ -2,16 +2,10 @@ using UnityEngine;
 
 public class UIBabyPositionManager : MonoBehaviour
 {
-    #region Public Members
+    #region Singleton
     [HideInInspector]
     public static UIBabyPositionManager Instance;
 
-    public GameObject BabyMarker;
-    #endregion Public Members
-
-
-
-    #region Unity Methods
     private void Awake()
     {
         Instance = this;
@@ -21,7 +15,9 @@ public class UIBabyPositionManager : MonoBehaviour
     {
         Instance = null;
     }
-    #endregion Unity Methods
+    #endregion
+
+    public GameObject BabyMarker;
 
 
 

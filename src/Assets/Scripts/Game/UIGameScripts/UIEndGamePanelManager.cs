@@ -3,19 +3,10 @@ using UnityEngine;
 
 public class UIEndGamePanelManager : MonoBehaviour
 {
-    #region Public Members
+    #region Singleton
     [HideInInspector]
     public static UIEndGamePanelManager Instance;
 
-    public GameObject LoadingPanel;
-    public GameObject StartBattleText;
-    public GameObject EndGamePanel;
-    public TextMeshProUGUI EndGameText;
-    #endregion Public Members
-
-
-
-    #region Unity Methods
     private void Awake()
     {
         Instance = this;
@@ -25,7 +16,18 @@ public class UIEndGamePanelManager : MonoBehaviour
     {
         Instance = null;
     }
+    #endregion
 
+    #region Public Members
+    public GameObject LoadingPanel;
+    public GameObject StartBattleText;
+    public GameObject EndGamePanel;
+    public TextMeshProUGUI EndGameText;
+    #endregion Public Members
+
+
+
+    #region Unity Methods
     private void Start()
     {
         ResetEndGamePanel();
