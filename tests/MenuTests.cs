@@ -139,7 +139,7 @@ public class MenuTests : GameTest
         Widget<Toggle>("VSyncToggle").isOn = false;
         Widget<TMPro.TMP_Dropdown>("ResolutionDropdown").value = 0;
         Widget<TMPro.TMP_Dropdown>("AntiAliasingDropdown").value = (int)PostProcessLayer.Antialiasing.TemporalAntialiasing;
-        Widget<TMPro.TMP_Dropdown>("FPSCapDropdown").value = 1;
+        Widget<TMPro.TMP_Dropdown>("FPSCapDropdown").value = 0;
 
         Assert.Equal("5", Player.Text("CameraTurnSpeedSliderValue"));
         Assert.Equal(5f, SettingsManager.Instance.RTSCameraTurnSpeed);
@@ -150,23 +150,28 @@ public class MenuTests : GameTest
         Assert.Equal(0, QualitySettings.vSyncCount);
         Assert.Equal(1280, Screen.width);
         Assert.Equal(PostProcessLayer.Antialiasing.TemporalAntialiasing, Camera.main.GetComponent<PostProcessLayer>().antialiasingMode);
-        Assert.Equal(60, Application.targetFrameRate);
+        Assert.Equal(30, Application.targetFrameRate);
 
         Player.Click("OptionsBackButton");
         Engine.Step();
         Assert.Equal(MenuType.Pause, MenuManager.Instance.CurrentMenuType);
+        Player.Click("ResumeButton");
+        SetUpSmallBattle();
+        StartBattle();
+        Engine.Steps(90);
+        Assert.Matches("^(30|31) FPS$", Player.Text("FPSText"));
 
         Restart();
         Assert.Equal(5f, SettingsManager.Instance.RTSCameraTurnSpeed);
         Assert.Equal(0.25f, FMODUnity.RuntimeManager.GetBus("bus:/Music").Volume);
         Assert.Equal(1280, Screen.width);
         Assert.Equal(0, QualitySettings.vSyncCount);
-        Assert.Equal(60, Application.targetFrameRate);
+        Assert.Equal(30, Application.targetFrameRate);
         Player.Click("OptionsButton");
         Engine.Step();
         Assert.Equal(5f, Widget<Slider>("CameraTurnSpeedSlider").value);
-        Assert.Equal(1, Widget<TMPro.TMP_Dropdown>("FPSCapDropdown").value);
-        Assert.Equal("60", Widget<TMPro.TMP_Dropdown>("FPSCapDropdown").options[1].text);
+        Assert.Equal(0, Widget<TMPro.TMP_Dropdown>("FPSCapDropdown").value);
+        Assert.Equal("30", Widget<TMPro.TMP_Dropdown>("FPSCapDropdown").options[0].text);
     }
 
     [Fact]

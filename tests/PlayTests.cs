@@ -21,6 +21,9 @@ public class PauseAndTimeTests : GameTest
         Assert.Equal(0f, Time.timeScale);
         var zombie = Zombies.First();
         var position = Get<UnitTransformData>(zombie).Position;
+        Player.Press(KeyCode.Alpha2);
+        Assert.Equal(0f, Time.timeScale);
+        Assert.Equal("x2", Player.Text("TimeValueText"));
         Engine.Steps(30);
         Assert.Equal(position, Get<UnitTransformData>(zombie).Position);
 
@@ -33,7 +36,7 @@ public class PauseAndTimeTests : GameTest
         Player.Click("ResumeButton");
         Engine.Step();
         Assert.Equal(MenuType.None, MenuManager.Instance.CurrentMenuType);
-        Assert.Equal(1f, Time.timeScale);
+        Assert.Equal(2f, Time.timeScale);
         Engine.Step();
         Assert.NotEqual(position, Get<UnitTransformData>(zombie).Position);
 
@@ -45,6 +48,14 @@ public class PauseAndTimeTests : GameTest
         Assert.Equal(1f, Time.timeScale);
         Assert.Equal(MenuType.None, MenuManager.Instance.CurrentMenuType);
         Assert.Equal(Get<UnitTransformData>(zombie).SpawnedPosition, Get<UnitTransformData>(zombie).Position);
+
+        // The ended battle's time stays frozen under the pause menu and after it.
+        StartBattle();
+        Player.RunUntil(() => Player.IsShown("EndGamePanel"));
+        Player.Press(KeyCode.Escape);
+        Player.Click("ResumeButton");
+        Engine.Step();
+        Assert.Equal(0f, Time.timeScale);
     }
 
     [Fact]

@@ -29,6 +29,7 @@ public class SetupTests : GameTest
         Player.Click("ZombiesTab");
         Player.Click("Card_Z_Runner_Punk");
         Assert.Equal("PUNK", Player.Text("UnitNameText"));
+        Assert.Equal("12.73/s", Player.Text("DPSText"));
         Assert.True(Player.IsShown("BrushPanel"));
 
         Player.Click("BarricadesTab");
@@ -78,6 +79,12 @@ public class SetupTests : GameTest
         Assert.Equal(11, Zombies.Length);
         Assert.All(Zombies, z => Assert.NotEqual(255, PathfindingManager.Instance.CostField[CellOf(z)]));
         Assert.Equal("ZOMBIES: 11", Player.Text("ZombieNBText"));
+
+        // At the grid's left edge the brush keeps only its cells on the grid: columns 0 to 3.
+        Player.Click("Brush5");
+        Player.LeftClickAt(Player.Cell(1, 400));
+        Assert.Equal(31, Zombies.Length);
+        Assert.All(Zombies.Skip(11), z => Assert.InRange(CellOf(z) % 516, 0, 3));
     }
 
     [Fact]

@@ -53,10 +53,12 @@ namespace UnityEngine
         /// <summary>Advances one frame.</summary>
         public static void Step()
         {
+            // With VSync off, a frame rate cap makes each frame last at least 1/targetFrameRate, as on a real machine.
+            float frameLength = QualitySettings.vSyncCount == 0 && Application.targetFrameRate > 0 ? Math.Max(FrameLength, 1f / Application.targetFrameRate) : FrameLength;
             Time.frameCount++;
-            Time.unscaledDeltaTime = FrameLength;
-            Time.deltaTime = FrameLength * Time.timeScale;
-            Time.unscaledTime += FrameLength;
+            Time.unscaledDeltaTime = frameLength;
+            Time.deltaTime = frameLength * Time.timeScale;
+            Time.unscaledTime += frameLength;
             Time.time += Time.deltaTime;
             Graphics.BeginFrame();
 

@@ -61,6 +61,7 @@ namespace Unity.Mathematics
         public static float3 normalizesafe(float3 v) { float l = dot(v, v); return l > 1e-35f ? v / (float)Math.Sqrt(l) : float3.zero; }
         public static float3 lerp(float3 a, float3 b, float t) => a + (b - a) * t;
         public static float ceil(float f) => (float)Math.Ceiling(f);
+        public static float floor(float f) => (float)Math.Floor(f);
         public static float min(float a, float b) => Math.Min(a, b);
         public static float radians(float degrees) => degrees * Mathf.Deg2Rad;
         public static float3 mul(quaternion q, float3 v) => (Quaternion)q * (Vector3)v;

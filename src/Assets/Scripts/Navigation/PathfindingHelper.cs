@@ -13,7 +13,7 @@ public static class PathfindingHelper
 
     public static int2 GetWorldCellIndexFromWorldPosition(float3 worldPosition)
     {
-        return new int2((int)(worldPosition.x / CellHelpers.CellSize), (int)(worldPosition.z / CellHelpers.CellSize));
+        return new int2((int)math.floor(worldPosition.x / CellHelpers.CellSize), (int)math.floor(worldPosition.z / CellHelpers.CellSize));
     }
 
     public static int GetWorldCellIDFromCellIndex(int cellIndexX, int cellIndexZ)

@@ -23,6 +23,8 @@ public class TimeManager : MonoBehaviour
     public int NormalTimeSpeedIndex = 2;
 
     private int _currentTimeSpeedIndex;
+    private bool _globalPause;
+    private bool _frozenAtBattleEnd;
 
     public bool CanSpeedUp
     {
@@ -57,28 +59,32 @@ public class TimeManager : MonoBehaviour
 
     public void SetGlobalPause()
     {
+        _globalPause = true;
         Time.timeScale = 0f;
     }
 
     public void UnsetGlobalPause()
     {
-        Time.timeScale = TimeSpeeds[_currentTimeSpeedIndex];
+        _globalPause = false;
+        ApplyTimeSpeed();
     }
 
     public void FreezeTimeBattleEnd()
     {
+        _frozenAtBattleEnd = true;
         Time.timeScale = 0f;
     }
 
     public void ResetNormalTimeSpeed()
     {
+        _frozenAtBattleEnd = false;
         _currentTimeSpeedIndex = NormalTimeSpeedIndex;
         ApplyTimeSpeed();
     }
 
     private void ApplyTimeSpeed()
     {
-        Time.timeScale = TimeSpeeds[_currentTimeSpeedIndex];
+        Time.timeScale = _globalPause || _frozenAtBattleEnd ? 0f : TimeSpeeds[_currentTimeSpeedIndex];
         UIInBattleManager.Instance.TimeValueText.text = "x" + TimeSpeeds[_currentTimeSpeedIndex].ToString(CultureInfo.InvariantCulture);
         UIInBattleManager.Instance.UpdateTimeControlSpeedUpTitle();
     }
