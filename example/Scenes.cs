@@ -258,7 +258,7 @@ public static class Scenes
         new GameObject("CharacterPrefabManager", typeof(CharacterPrefabManager));
         var characters = new GameObject("CharacterPrefabSettings").AddComponent<CharacterPrefabSettings>();
         foreach (var field in typeof(CharacterPrefabSettings).GetFields().Where(f => f.FieldType == typeof(GameObject)))
-            field.SetValue(characters, Engine.Prefab(field.Name.Trim('_').Replace("_Prefab", "")));
+            field.SetValue(characters, MeshPrefab(field.Name.Trim('_').Replace("_Prefab", "")));
 
         new GameObject("BarricadePrefabManager", typeof(BarricadePrefabManager));
         var barricades = new GameObject("BarricadePrefabSettings").AddComponent<BarricadePrefabSettings>();

@@ -230,6 +230,27 @@ public class RendererTests : GameTest
     }
 
     [Fact]
+    public void UnitsAreDrawnWithTheirTypesMeshUntilTheirBodyIsHidden()
+    {
+        static int Drawn(UnitType type) => Graphics.InstancesDrawn(CharacterPrefabManager.Instance.GetCharacterPrefab(type).GetComponent<MeshFilter>().mesh);
+        OpenSandboxMap();
+        Place("Baby", "Baby", (258, 262));
+        Place("Humans", "H_Melee_Katana", (258, 244));
+        Place("Zombies", "Z_Walker_Hobo", (258, 240));
+        Place("Zombies", "Z_Walker_Infected", (300, 240));
+        Engine.Step();
+        Assert.Equal((1, 1, 1), (Drawn(UnitType.H_Melee_Katana), Drawn(UnitType.Z_Walker_Hobo), Drawn(UnitType.Z_Walker_Infected)));
+
+        // The hobo falls to the katana; the infected, far away, is still on its way.
+        StartBattle();
+        Player.RunUntil(() => BattleController.Instance.NbZombiesDead == 1, 600);
+        Engine.Steps(570);
+        Assert.Equal((1, 1), (Drawn(UnitType.H_Melee_Katana), Drawn(UnitType.Z_Walker_Hobo)));
+        Engine.Steps(60);
+        Assert.Equal((1, 0), (Drawn(UnitType.H_Melee_Katana), Drawn(UnitType.Z_Walker_Hobo)));
+    }
+
+    [Fact]
     public void OnlyFlyingBulletsInFrontOfTheCameraAreDrawn()
     {
         OpenSandboxMap();

@@ -6,7 +6,7 @@ using UnityEngine;
 /// Draws one mesh for every position (xyz + scale) and rotation filled by a renderer system,
 /// in batches of at most 1023 instances as Graphics.DrawMeshInstanced takes them.
 /// </summary>
-public abstract class InstancedMeshDrawer
+public class InstancedMeshDrawer
 {
     private const int MaxInstancesPerBatch = 1023;
 
@@ -18,7 +18,7 @@ public abstract class InstancedMeshDrawer
     public NativeList<quaternion> ObjectRotations;
     public int UnitToDrawCount;
 
-    protected InstancedMeshDrawer(Mesh mesh, Material material)
+    public InstancedMeshDrawer(Mesh mesh, Material material)
     {
         _mesh = mesh;
         _material = material;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
@@ -9,6 +10,8 @@ using UnityEngine;
 /// The units' animation clock. Each unit loops its idle or move clip, plays its attack clip when triggered (raising the
 /// attack hit event when the clip reaches its hit time) and plays its death clip once when dead.
 /// Clip lengths and hit times come from the baked animations of each unit type.
+/// It then hands each unit type's units in front of the camera to its drawer, with the mesh and material of the type's
+/// character prefab, until their bodies are hidden.
 /// </summary>
 [UpdateInGroup(typeof(PresentationSystemGroup))]
 public class TextureAnimatorSystem : JobComponentSystem
@@ -19,12 +22,31 @@ public class TextureAnimatorSystem : JobComponentSystem
     public const int DeathAnimationId = 3;
     public const int AnimationsPerUnitType = 4;
 
+    private Dictionary<UnitType, InstancedMeshDrawer> _drawersPerUnitType;
+
+    protected override void OnStopRunning()
+    {
+        base.OnStopRunning();
+        DisposeDrawers();
+    }
+
+    protected override void OnDestroy()
+    {
+        DisposeDrawers();
+    }
+
     protected override JobHandle OnUpdate(JobHandle inputDeps)
     {
         if (BattleController.Instance == null || BakedAnimationsManager.Instance == null)
         {
             return inputDeps;
         }
+
+        if (_drawersPerUnitType == null)
+        {
+            InitializeDrawers();
+        }
+        DrawUnits();
 
         BakedAnimationsAsset[] bakedAnimationsAssets = BakedAnimationsManager.Instance.BakedAnimationsAssets;
         NativeArray<float> animationLengths = new NativeArray<float>(bakedAnimationsAssets.Length * AnimationsPerUnitType, Allocator.TempJob);
@@ -44,6 +66,68 @@ public class TextureAnimatorSystem : JobComponentSystem
             AnimationLengths = animationLengths,
             AttackHitTimes = attackHitTimes
         }.Schedule(this, inputDeps);
+    }
+
+    private void InitializeDrawers()
+    {
+        _drawersPerUnitType = new Dictionary<UnitType, InstancedMeshDrawer>();
+        foreach (UnitType type in System.Enum.GetValues(typeof(UnitType)))
+        {
+            if (type == UnitType.Invalid)
+            {
+                continue;
+            }
+
+            var character = GameObject.Instantiate(CharacterPrefabManager.Instance.GetCharacterPrefab(type));
+            Material material = character.GetComponentInChildren<MeshRenderer>().material;
+            Mesh mesh = character.GetComponentInChildren<MeshFilter>().mesh;
+            _drawersPerUnitType.Add(type, new InstancedMeshDrawer(mesh, material));
+            GameObject.Destroy(character);
+        }
+    }
+
+    private void DisposeDrawers()
+    {
+        if (_drawersPerUnitType != null)
+        {
+            foreach (InstancedMeshDrawer drawer in _drawersPerUnitType.Values)
+            {
+                drawer.Dispose();
+            }
+            _drawersPerUnitType = null;
+        }
+    }
+
+    private void DrawUnits()
+    {
+        float3 cameraPosition = Camera.main.transform.position;
+        float3 cameraForward = Camera.main.transform.forward;
+        EntityQuery query = GetEntityQuery(ComponentType.ReadOnly<UnitTypeFilterData>(), ComponentType.ReadOnly<UnitTransformData>(),
+                                           ComponentType.ReadOnly<TextureAnimatorData>());
+
+        foreach (KeyValuePair<UnitType, InstancedMeshDrawer> pair in _drawersPerUnitType)
+        {
+            query.SetFilter(new UnitTypeFilterData { UnitType = (int)pair.Key });
+            NativeArray<UnitTransformData> unitTransforms = query.ToComponentDataArray<UnitTransformData>(Allocator.TempJob);
+            NativeArray<TextureAnimatorData> textureAnimators = query.ToComponentDataArray<TextureAnimatorData>(Allocator.TempJob);
+
+            pair.Value.ObjectPositions.Clear();
+            pair.Value.ObjectRotations.Clear();
+            for (int i = 0; i < unitTransforms.Length; i++)
+            {
+                UnitTransformData unit = unitTransforms[i];
+                if (textureAnimators[i].PreventDrawing || math.dot(cameraForward, math.normalizesafe(unit.Position - cameraPosition)) <= 0.45f)
+                {
+                    continue;
+                }
+                pair.Value.ObjectPositions.Add(new float4(unit.Position, unit.Scale));
+                pair.Value.ObjectRotations.Add(quaternion.LookRotation(unit.Forward, new float3(0, 1, 0)));
+            }
+            pair.Value.Draw();
+
+            unitTransforms.Dispose();
+            textureAnimators.Dispose();
+        }
     }
 
     [BurstCompile]
