@@ -279,6 +279,7 @@ public class CampaignBattleTests : GameTest
         Assert.Equal(1, CampaignManager.Instance.GetCurrentMapIndex());
         Assert.Equal(1, CampaignManager.Instance.GetCurrentCampaignProgression());
         Assert.Equal(6, Zombies.Length);
+        Assert.All(Zombies, z => Assert.Equal((int)UnitType.Z_Runner_Punk, Get<UnitCaracData>(z).UnitType));
         Assert.Empty(Humans);
         Assert.Equal("$400", Player.Text("BudgetText"));
 

@@ -172,6 +172,13 @@ public class MenuTests : GameTest
         Assert.Equal(5f, Widget<Slider>("CameraTurnSpeedSlider").value);
         Assert.Equal(0, Widget<TMPro.TMP_Dropdown>("FPSCapDropdown").value);
         Assert.Equal("30", Widget<TMPro.TMP_Dropdown>("FPSCapDropdown").options[0].text);
+
+        // A resolution saved on a larger display falls back to this one's largest; the settings after it still load.
+        PlayerPrefs.SetInt("ResolutionIndex", Screen.resolutions.Length);
+        PlayerPrefs.Save();
+        Restart();
+        Assert.Equal(Screen.resolutions.Length - 1, SettingsManager.Instance.CurrentResolutionIndex);
+        Assert.Equal(30, Application.targetFrameRate);
     }
 
     [Fact]

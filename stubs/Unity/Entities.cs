@@ -367,6 +367,9 @@ namespace Unity.Entities
             return default;
         }
 
+        /// <summary>Runs the job on one thread, as Schedule does here.</summary>
+        public static JobHandle ScheduleSingle<T>(this T jobData, ComponentSystemBase system, JobHandle dependsOn = default) where T : struct, IBaseJobForEach => Schedule(jobData, system, dependsOn);
+
         private static JobInfo GetInfo(Type jobType)
         {
             if (Infos.TryGetValue(jobType, out var info)) return info;

@@ -359,6 +359,7 @@ public class BattleController : MonoBehaviour
         {
             if (ZombieDeathQueue.IsCreated && HumanDeathQueue.IsCreated && BarricadesDeathQueue.IsCreated)
             {
+                World.Active.EntityManager.CompleteAllJobs();
                 while (ZombieDeathQueue.Count > 0)
                 {
                     ZombieDeathQueue.Dequeue();

@@ -107,8 +107,8 @@ public class SettingsManager : MonoBehaviour
 
     public void SetResolutionFromIndex(int index)
     {
-        CurrentResolutionIndex = index;
-        Resolution resolution = Screen.resolutions[index];
+        CurrentResolutionIndex = Mathf.Clamp(index, 0, Screen.resolutions.Length - 1);
+        Resolution resolution = Screen.resolutions[CurrentResolutionIndex];
         Screen.SetResolution(resolution.width, resolution.height, CurrentFullScreen);
     }
 

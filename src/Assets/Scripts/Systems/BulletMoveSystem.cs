@@ -52,6 +52,7 @@ public class BulletMoveSystem : JobComponentSystem
                         return inputDeps;
                 }
 
+                _previousFrameFence.Complete();
                 SpawnParticles();
                 PlaySounds();
                 
@@ -86,7 +87,7 @@ public class BulletMoveSystem : JobComponentSystem
                                         BarricadesMatrix = PathfindingManager.Instance.BarricadesMatrix,
                                         AllBarricadeTransforms          = barricadeTransformData,
                                         SoundsToPlay = _soundsToPlay.AsParallelWriter(),
-                                }.Schedule(this, inputDeps);
+                                }.ScheduleSingle(this, inputDeps);
                 
                 
                 _previousFrameFence = job;

@@ -69,6 +69,7 @@ public class DeathSystem : JobComponentSystem
             return inputDeps;
         }
         
+        _previousFrameFence.Complete();
         SpawnParticles();
         PlaySounds();
         

@@ -50,6 +50,7 @@ public class HumanRangedFireSystem : JobComponentSystem
             return inputDeps;
         }
 
+        _previousFrameFence.Complete();
         SpawnParticles();
         PlaySounds();
 

@@ -53,6 +53,7 @@ public class HumanTargetSystem : JobComponentSystem
         }
 
 
+        _previousFrameFence.Complete();
         ManageFightMusic();
 
         //Get references

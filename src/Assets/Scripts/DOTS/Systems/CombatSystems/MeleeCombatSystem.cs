@@ -56,6 +56,7 @@ public class MeleeCombatSystem : JobComponentSystem
             || !PathfindingManager.Instance.CollisionMatrix.IsCreated)
         { return inputDeps; }
 
+        _previousFrameFence.Complete();
         SpawnParticles();
         PlaySounds();
 
@@ -85,7 +86,7 @@ public class MeleeCombatSystem : JobComponentSystem
             SoundsToPlay = _soundsToPlay.AsParallelWriter()
         };
 
-        _previousFrameFence = job.Schedule(this, inputDeps);
+        _previousFrameFence = job.ScheduleSingle(this, inputDeps);
 
         return _previousFrameFence;
     }

@@ -1116,7 +1116,7 @@ public class SpawnManager : MonoBehaviour
 
         _entityManager.AddComponentData(entity, new RigidbodyData());
 
-        this.InitUnitCaracDataForEntity(entity, carac);
+        this.InitUnitCaracDataForEntity(entity, carac, unitType);
 
         var unitTypeFilterData = new UnitTypeFilterData
         {
@@ -1161,7 +1161,7 @@ public class SpawnManager : MonoBehaviour
 
         _entityManager.AddComponentData(entity, new RigidbodyData());
 
-        this.InitUnitCaracDataForEntity(entity, carac);
+        this.InitUnitCaracDataForEntity(entity, carac, unitType);
 
         var unitTypeFilterData = new UnitTypeFilterData
         {
@@ -1308,7 +1308,7 @@ public class SpawnManager : MonoBehaviour
 
         _entityManager.AddComponentData(entity, new RigidbodyData());
 
-        this.InitUnitCaracDataForEntity(entity, _currentCharacterCaracRawData);
+        this.InitUnitCaracDataForEntity(entity, _currentCharacterCaracRawData, (int)this._currentCharacterType);
 
         var unitTypeFilterData = new UnitTypeFilterData
             { UnitType = (int)this._currentCharacterType };
@@ -1494,13 +1494,13 @@ public class SpawnManager : MonoBehaviour
         return randomizedPosition;
     }
 
-    private void InitUnitCaracDataForEntity(Entity entity, UnitCaracRawData caracRawData)
+    private void InitUnitCaracDataForEntity(Entity entity, UnitCaracRawData caracRawData, int unitType)
     {
         UnitCaracData unitCaracData = new UnitCaracData
         {
             IsZombie = caracRawData.IsZombie,
             IsMelee = caracRawData.IsMelee,
-            UnitType = (int)this._currentCharacterType,
+            UnitType = unitType,
             NavMaxSpeed = caracRawData.NavMaxSpeed,
             NavNeighbourRadius = caracRawData.NavNeighbourRadius,
             CollisionRadius = caracRawData.CollisionRadius,
