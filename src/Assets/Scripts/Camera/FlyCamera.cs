@@ -202,8 +202,8 @@ public class FlyCamera : MonoBehaviour
         _targetPosition += finalTranslate;
 
         // Clamp the target position to the playable space
-        _targetPosition.x = Mathf.Clamp(_targetPosition.x, -_cameraBorderOffsetXZ, 516f + _cameraBorderOffsetXZ);
-        _targetPosition.z = Mathf.Clamp(_targetPosition.z, -_cameraBorderOffsetXZ, 516f + _cameraBorderOffsetXZ);
+        _targetPosition.x = Mathf.Clamp(_targetPosition.x, -_cameraBorderOffsetXZ, CellHelpers.WorldCellAmountX + _cameraBorderOffsetXZ);
+        _targetPosition.z = Mathf.Clamp(_targetPosition.z, -_cameraBorderOffsetXZ, CellHelpers.WorldCellAmountZ + _cameraBorderOffsetXZ);
 
         if (!_cameraToolsEnabled)
         {

@@ -422,7 +422,7 @@ public class SpawnManager : MonoBehaviour
             {
                 var hoveredCellID = PathfindingHelper.GetWorldCellIDFromWorldPosition(hitPostion);
 
-                if (hoveredCellID > -1 && hoveredCellID < 266256)
+                if (hoveredCellID > -1 && hoveredCellID < Consts.NBTOTALCELLSWORLD)
                 {
                     // If odd number, snap the center of the cursor to the closest cell
                     Vector3 hoveredCellPosition = PathfindingHelper.GetWorldPositionFromWorldCellID(hoveredCellID);
@@ -524,7 +524,7 @@ public class SpawnManager : MonoBehaviour
         clampedCursorPosition.y = 0f;
 
         var snappedCellID = PathfindingHelper.GetWorldCellIDFromWorldPosition(mousePosition);
-        if (snappedCellID > -1 && snappedCellID < 266256)
+        if (snappedCellID > -1 && snappedCellID < Consts.NBTOTALCELLSWORLD)
         {
             // Snap the center of the cursor to the closest cell
             Vector3 snappedCellPosition = PathfindingHelper.GetWorldPositionFromWorldCellID(snappedCellID);
@@ -535,7 +535,7 @@ public class SpawnManager : MonoBehaviour
         // Cast again
         snappedCellID = PathfindingHelper.GetWorldCellIDFromWorldPosition(clampedCursorPosition);
 
-        var cursorIsInGrid = snappedCellID > -1 && snappedCellID < 266256;
+        var cursorIsInGrid = snappedCellID > -1 && snappedCellID < Consts.NBTOTALCELLSWORLD;
 
         var barricadeCanBeSpawned = CanBarricadeBeSpawned(snappedCellID);
 
@@ -574,7 +574,7 @@ public class SpawnManager : MonoBehaviour
         {
             var hoveredCellID = PathfindingHelper.GetWorldCellIDFromWorldPosition(hitPostion);
 
-            if (hoveredCellID > -1 && hoveredCellID < 266256)
+            if (hoveredCellID > -1 && hoveredCellID < Consts.NBTOTALCELLSWORLD)
             {
                 // If odd number, snap the cursor 
                 Vector3 hoveredCellPosition = PathfindingHelper.GetWorldPositionFromWorldCellID(hoveredCellID);
@@ -585,7 +585,7 @@ public class SpawnManager : MonoBehaviour
 
         var snappedCellID = PathfindingHelper.GetWorldCellIDFromWorldPosition(spawnCursorPosition);
 
-        var cursorIsInGrid = snappedCellID > -1 && snappedCellID < 266256;
+        var cursorIsInGrid = snappedCellID > -1 && snappedCellID < Consts.NBTOTALCELLSWORLD;
 
         _currentBabyCanBeSpawned = CanBabyBeSpawned(spawnCursorPosition);
 
@@ -601,9 +601,7 @@ public class SpawnManager : MonoBehaviour
 
     private bool CanBarricadeBeSpawned(int cellID)
     {
-        var worldArraySize = 266256;
-
-        if (cellID > -1 && cellID < worldArraySize)
+        if (cellID > -1 && cellID < Consts.NBTOTALCELLSWORLD)
         {
             if (PathfindingManager.Instance.CostField[cellID] == 255)
             {
@@ -642,11 +640,9 @@ public class SpawnManager : MonoBehaviour
     {
         bool canBeSpawned = true;
 
-        var worldArraySize = 266256;
-
         var cellID = PathfindingHelper.GetWorldCellIDFromWorldPosition(babyPosition);
 
-        if (cellID > -1 && cellID < worldArraySize)
+        if (cellID > -1 && cellID < Consts.NBTOTALCELLSWORLD)
         {
             if (PathfindingManager.Instance.CostField[cellID] == 255)
             {
@@ -794,8 +790,6 @@ public class SpawnManager : MonoBehaviour
 
     private void ManageCharacterSpawning()
     {
-        var worldArraySize = 266256;
-
         Vector3 bottomLeftCellPosition;
 
         var shouldSpawnZombiesInBulk = BrushSize > 1;
@@ -833,7 +827,7 @@ public class SpawnManager : MonoBehaviour
             {
                 var tmpCellID = PathfindingHelper.GetWorldCellIDFromCellIndex(x, y);
 
-                if (tmpCellID > -1 && tmpCellID < worldArraySize)
+                if (tmpCellID > -1 && tmpCellID < Consts.NBTOTALCELLSWORLD)
                 {
                     if (PathfindingManager.Instance.CostField[tmpCellID] == 255)
                     {
@@ -906,8 +900,6 @@ public class SpawnManager : MonoBehaviour
             return;
         }
 
-        var worldarraysize = 266256;
-
         List<int> cellIDsOccupied = null;
 
         switch (_spawnToolType)
@@ -929,7 +921,7 @@ public class SpawnManager : MonoBehaviour
         {
             foreach (var cellID in cellIDsOccupied)
             {
-                if (cellID <= -1 || cellID >= worldarraysize)
+                if (cellID <= -1 || cellID >= Consts.NBTOTALCELLSWORLD)
                 {
                     continue;
                 }

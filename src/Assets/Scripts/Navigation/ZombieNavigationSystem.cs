@@ -601,13 +601,12 @@ public class ZombieNavigationSystem : JobComponentSystem
 
         private int GetWorldCellIDFromCellIndex(int cellIndexX, int cellIndexZ)
         {
-            if (cellIndexX < 0 || cellIndexX > 515 || cellIndexZ < 0 || cellIndexZ > 515)
+            if (cellIndexX < 0 || cellIndexX > CellHelpers.WorldCellAmountX - 1 || cellIndexZ < 0 || cellIndexZ > CellHelpers.WorldCellAmountZ - 1)
             {
                 return -1;
             }
 
-            int worldLenght = 516;
-            return cellIndexZ * worldLenght + cellIndexX;
+            return cellIndexZ * CellHelpers.WorldCellAmountX + cellIndexX;
         }
 
         private float3 GetWorldPositionFromWorldCellID(int cellID)
@@ -618,9 +617,8 @@ public class ZombieNavigationSystem : JobComponentSystem
 
         private int2 GetWorldIndexFromWorldCellID(int cellID)
         {
-            int worldLenght = 516;
-            int x = cellID % worldLenght;
-            int z = cellID / worldLenght;
+            int x = cellID % CellHelpers.WorldCellAmountX;
+            int z = cellID / CellHelpers.WorldCellAmountX;
 
             return new int2(x, z);
         }

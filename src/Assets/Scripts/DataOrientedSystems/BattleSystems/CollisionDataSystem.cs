@@ -89,7 +89,7 @@ public class CollisionDataSystem : JobComponentSystem
 
             int worldCellIDFromWorldPosition = GetWorldCellIDFromWorldPosition(unitTransformData.Position);
 
-            if (worldCellIDFromWorldPosition >= 0 && worldCellIDFromWorldPosition < 516 * 516)
+            if (worldCellIDFromWorldPosition >= 0 && worldCellIDFromWorldPosition < Consts.NBTOTALCELLSWORLD)
                 CollisionMatrix.Add(worldCellIDFromWorldPosition, index);
         }
 
@@ -101,19 +101,19 @@ public class CollisionDataSystem : JobComponentSystem
 
         private int2 GetWorldCellIndexFromWorldPosition(float3 worldPosition)
         {
-            int cellIndexX = (int)(worldPosition.x / 1f);
-            int cellIndexZ = (int)(worldPosition.z / 1f);
+            int cellIndexX = (int)(worldPosition.x / CellHelpers.CellSize);
+            int cellIndexZ = (int)(worldPosition.z / CellHelpers.CellSize);
             return new int2(cellIndexX, cellIndexZ);
         }
 
         private int GetWorldCellIDFromCellIndex(int cellIndexX, int cellIndexZ)
         {
-            if (cellIndexX < 0 || cellIndexX > 515 || cellIndexZ < 0 || cellIndexZ > 515)
+            if (cellIndexX < 0 || cellIndexX > CellHelpers.WorldCellAmountX - 1 || cellIndexZ < 0 || cellIndexZ > CellHelpers.WorldCellAmountZ - 1)
             {
                 return -1;
             }
 
-            return cellIndexZ * 516 + cellIndexX;
+            return cellIndexZ * CellHelpers.WorldCellAmountX + cellIndexX;
         }
     }
 
@@ -143,19 +143,19 @@ public class CollisionDataSystem : JobComponentSystem
 
         private int2 GetWorldCellIndexFromWorldPosition(float3 worldPosition)
         {
-            int cellIndexX = (int)(worldPosition.x / 1f);
-            int cellIndexZ = (int)(worldPosition.z / 1f);
+            int cellIndexX = (int)(worldPosition.x / CellHelpers.CellSize);
+            int cellIndexZ = (int)(worldPosition.z / CellHelpers.CellSize);
             return new int2(cellIndexX, cellIndexZ);
         }
 
         private int GetWorldCellIDFromCellIndex(int cellIndexX, int cellIndexZ)
         {
-            if (cellIndexX < 0 || cellIndexX > 515 || cellIndexZ < 0 || cellIndexZ > 515)
+            if (cellIndexX < 0 || cellIndexX > CellHelpers.WorldCellAmountX - 1 || cellIndexZ < 0 || cellIndexZ > CellHelpers.WorldCellAmountZ - 1)
             {
                 return -1;
             }
 
-            return cellIndexZ * 516 + cellIndexX;
+            return cellIndexZ * CellHelpers.WorldCellAmountX + cellIndexX;
         }
     }
 }

@@ -246,9 +246,9 @@ public class DeathSystem : JobComponentSystem
             if (math.distance(barricadeTransformData.CenterPosition, CameraPosition) < 30f)
             {
                 Sound3D sound3D = default;
-                sound3D.SoundType = 0;
+                sound3D.SoundType = (int)E_SoundType.BarricadeDestroyed;
                 sound3D.WorldPosition = barricadeTransformData.CenterPosition;
-                sound3D.UnitType = -1;
+                sound3D.UnitType = (int)UnitType.Invalid;
                 SoundsToPlay.Enqueue(sound3D);
             }
             barricadeTransformData.PreventDrawing = true;

@@ -205,7 +205,7 @@ public class MeleeCombatSystem : JobComponentSystem
 
                         if (math.distance(unitTransformData.Position, CameraPosition) < 15f)
                         {
-                            SoundsToPlay.Enqueue(new Sound3D() { SoundType = 2, WorldPosition = unitTransformData.Position, UnitType = unitTransformData.UnitType });
+                            SoundsToPlay.Enqueue(new Sound3D() { SoundType = (int)E_SoundType.MeleeHit, WorldPosition = unitTransformData.Position, UnitType = unitTransformData.UnitType });
                         }
                     }
                     else
@@ -221,7 +221,7 @@ public class MeleeCombatSystem : JobComponentSystem
                         targetsBuffer.Clear(); //Clear the buffer before adding all targets
 
                         //Max ID possible for a world cell
-                        int numberOfPossibleCellIDs = 266256;
+                        int numberOfPossibleCellIDs = Consts.NBTOTALCELLSWORLD;
 
                         //We want to check only collision cell IDs within the attackers' attack radius
                         float attackCollisionRadius = unitCaracData.CollisionRadius + unitCaracData.AttackRange;
@@ -283,7 +283,7 @@ public class MeleeCombatSystem : JobComponentSystem
                             //Play sounds and spawn particles only if the entity was in camera range
                             if (math.distance(unitTransformData.Position, CameraPosition) < 30f)
                             {
-                                SoundsToPlay.Enqueue(new Sound3D() { SoundType = 2, WorldPosition = unitTransformData.Position, UnitType = unitTransformData.UnitType });
+                                SoundsToPlay.Enqueue(new Sound3D() { SoundType = (int)E_SoundType.MeleeHit, WorldPosition = unitTransformData.Position, UnitType = unitTransformData.UnitType });
                             }
                         }
                     } 
@@ -417,20 +417,20 @@ public class MeleeCombatSystem : JobComponentSystem
 
         private int2 GetWorldCellIndexFromWorldPosition(float3 worldPosition)
         {
-            int cellIndexX = (int)((worldPosition.x / 1f));
-            int cellIndexZ = (int)((worldPosition.z / 1f));
+            int cellIndexX = (int)(worldPosition.x / CellHelpers.CellSize);
+            int cellIndexZ = (int)(worldPosition.z / CellHelpers.CellSize);
             return new int2(cellIndexX, cellIndexZ);
         }
 
         private int GetWorldCellIDFromCellIndex(int cellIndexX, int cellIndexZ)
         {
             if (cellIndexX < 0
-                || cellIndexX > 515 || cellIndexZ < 0
-                || cellIndexZ > 515)
+                || cellIndexX > CellHelpers.WorldCellAmountX - 1 || cellIndexZ < 0
+                || cellIndexZ > CellHelpers.WorldCellAmountZ - 1)
             { 
                 return -1; 
             }
-            return cellIndexZ * 516 + cellIndexX;
+            return cellIndexZ * CellHelpers.WorldCellAmountX + cellIndexX;
         }
     }
 }

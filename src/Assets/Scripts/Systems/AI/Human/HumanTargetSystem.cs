@@ -114,7 +114,7 @@ public class HumanTargetSystem : JobComponentSystem
         private const int WorldXCellsNb = 516;
         private const int WorldZCellsNb = 516;
 
-        [ReadOnly, NativeFixedLength(516 * 516)]
+        [ReadOnly, NativeFixedLength(WorldXCellsNb * WorldZCellsNb)]
         public NativeArray<int> CostField;
         [ReadOnly]
         public NativeMultiHashMap<int, int> CollisionMatrix;
@@ -160,7 +160,7 @@ public class HumanTargetSystem : JobComponentSystem
             }
             //Look for a new target
             //We know there is a maximum of 266256 cells in our world
-            int worldCellsTotal = 516 * 516;
+            int worldCellsTotal = WorldXCellsNb * WorldZCellsNb;
 
             //Try a straight line of sight
             targetData.TargetEntityIndex = FindTargetStraight(entity, unitTransformData.Position, unitTransformData.Forward, unitCaracData.AttackRange,
