@@ -390,7 +390,7 @@ public class BattleController : MonoBehaviour
 
     #endregion Battle Victory Handling
 
-    #region Debug
+    #region End Game Display
 
     private IEnumerator DisplayEndGamePanelCoroutine(EndGameType endGameType)
     {
@@ -402,7 +402,7 @@ public class BattleController : MonoBehaviour
         UIEndGamePanelManager.Instance.DisplayEndGamePanel(endGameType);
     }
 
-    #endregion Debug
+    #endregion End Game Display
 
     #region FMODManagement
 

@@ -338,10 +338,10 @@ public class SpawnManager : MonoBehaviour
             Destroy(_spawnCursorBarricade);
         }
 
-        DestroyBarriccadeChildCursors();
+        DestroyBarricadeChildCursors();
     }
 
-    private void DestroyBarriccadeChildCursors()
+    private void DestroyBarricadeChildCursors()
     {
         var count = _spawnCursorChildBarricades.Count;
         for (var i = 0; i < count; i++)
@@ -379,7 +379,7 @@ public class SpawnManager : MonoBehaviour
             ManageBarricadeSpawning();
         }
   
-        DestroyBarriccadeChildCursors();
+        DestroyBarricadeChildCursors();
     }
 
     private void ManageSpawnCursorPosition()
@@ -404,7 +404,7 @@ public class SpawnManager : MonoBehaviour
     {
         if (Physics.Raycast(Camera.main.ScreenPointToRay(Input.mousePosition), out RaycastHit hit, 1000f, TerrainLayerMask.value))
         {
-            Vector3 hitPostion = hit.point;
+            Vector3 hitPosition = hit.point;
 
             Vector3 spawnCursorPosition = SpawnCursorCharacter.transform.position;
             spawnCursorPosition.y = 0.35f;
@@ -413,14 +413,14 @@ public class SpawnManager : MonoBehaviour
             if (BrushSize % 2 == 0)
             {
                 // If it is a multiple of 2, snap the cell to the closest intersection
-                spawnCursorPosition.x = Mathf.RoundToInt(hitPostion.x);
-                spawnCursorPosition.z = Mathf.RoundToInt(hitPostion.z);
+                spawnCursorPosition.x = Mathf.RoundToInt(hitPosition.x);
+                spawnCursorPosition.z = Mathf.RoundToInt(hitPosition.z);
 
                 hasSnapped = true;
             }
             else
             {
-                var hoveredCellID = PathfindingHelper.GetWorldCellIDFromWorldPosition(hitPostion);
+                var hoveredCellID = PathfindingHelper.GetWorldCellIDFromWorldPosition(hitPosition);
 
                 if (hoveredCellID > -1 && hoveredCellID < Consts.NBTOTALCELLSWORLD)
                 {
@@ -447,7 +447,7 @@ public class SpawnManager : MonoBehaviour
         if (!Physics.Raycast(Camera.main.ScreenPointToRay(Input.mousePosition), out RaycastHit hit, 1000f, TerrainLayerMask.value))
             return;
 
-        Vector3 hitPostion = hit.point;
+        Vector3 hitPosition = hit.point;
 
         var numberOfCursorsRequired = 0;
         var dragging = false;
@@ -459,11 +459,11 @@ public class SpawnManager : MonoBehaviour
             if (!_firstCursorPositionInit)
             {
                 _firstCursorPositionInit = true;
-                _firstCursorPositionAtClick = hitPostion;
+                _firstCursorPositionAtClick = hitPosition;
             }
             else
             {
-                Vector3 diff = (hitPostion - _firstCursorPositionAtClick);
+                Vector3 diff = (hitPosition - _firstCursorPositionAtClick);
 
                 dragDir = diff.normalized;
                 distanceBetweenFirstClickCellAndCurrent = diff.magnitude; 
@@ -474,7 +474,7 @@ public class SpawnManager : MonoBehaviour
 
         _cellIDsOccupiedByBarricadeCursors.Clear();
 
-        ClampBarricadeCursor(_spawnCursorBarricade, _leftClickDown ? _firstCursorPositionAtClick : hitPostion);
+        ClampBarricadeCursor(_spawnCursorBarricade, _leftClickDown ? _firstCursorPositionAtClick : hitPosition);
 
         if (dragging)
         {
@@ -558,7 +558,7 @@ public class SpawnManager : MonoBehaviour
             TerrainLayerMask.value))
             return;
 
-        Vector3 hitPostion = hit.point;
+        Vector3 hitPosition = hit.point;
 
         Vector3 spawnCursorPosition = _spawnCursorBaby.transform.position;
         spawnCursorPosition.y = 0f;
@@ -567,12 +567,12 @@ public class SpawnManager : MonoBehaviour
         if (brushSize % 2 == 0)
         {
             // If it is a multiple of 2, snap the cell to the closest intersection
-            spawnCursorPosition.x = Mathf.RoundToInt(hitPostion.x);
-            spawnCursorPosition.z = Mathf.RoundToInt(hitPostion.z);
+            spawnCursorPosition.x = Mathf.RoundToInt(hitPosition.x);
+            spawnCursorPosition.z = Mathf.RoundToInt(hitPosition.z);
         }
         else
         {
-            var hoveredCellID = PathfindingHelper.GetWorldCellIDFromWorldPosition(hitPostion);
+            var hoveredCellID = PathfindingHelper.GetWorldCellIDFromWorldPosition(hitPosition);
 
             if (hoveredCellID > -1 && hoveredCellID < Consts.NBTOTALCELLSWORLD)
             {

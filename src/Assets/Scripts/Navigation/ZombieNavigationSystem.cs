@@ -87,16 +87,16 @@ public class ZombieNavigationSystem : JobComponentSystem
         while (_navAgentDebugContainers.Count > 0)
         {
             var navAgentDebugContainer = _navAgentDebugContainers.Dequeue();
-            float3 agetPos = navAgentDebugContainer.AgentPosition + new float3(0, 1f, 0f) * 1f;
-            Debug.DrawLine(agetPos, agetPos + navAgentDebugContainer.InitialDirection * 1f, Color.green);
+            float3 agentPos = navAgentDebugContainer.AgentPosition + new float3(0, 1f, 0f) * 1f;
+            Debug.DrawLine(agentPos, agentPos + navAgentDebugContainer.InitialDirection * 1f, Color.green);
 
-            Debug.DrawLine(agetPos, agetPos + navAgentDebugContainer.CorrectedDirection * 1f, Color.white);
+            Debug.DrawLine(agentPos, agentPos + navAgentDebugContainer.CorrectedDirection * 1f, Color.white);
 
             if (!navAgentDebugContainer.SeparationDirection.Equals(float3.zero))
-                Debug.DrawLine(agetPos, agetPos + navAgentDebugContainer.SeparationDirection * 1f, Color.blue);
+                Debug.DrawLine(agentPos, agentPos + navAgentDebugContainer.SeparationDirection * 1f, Color.blue);
 
             if (!navAgentDebugContainer.CollisionDirection.Equals(float3.zero))
-                Debug.DrawLine(agetPos, agetPos + navAgentDebugContainer.CollisionDirection * 1f, Color.red);
+                Debug.DrawLine(agentPos, agentPos + navAgentDebugContainer.CollisionDirection * 1f, Color.red);
 
         }
     }
@@ -363,7 +363,7 @@ public class ZombieNavigationSystem : JobComponentSystem
             float3 baseVelocityDir = math.normalize(baseVelocity);
             int colliderInAttackRange = -1;
             float closestHumanCollisionDistance = float.MaxValue;
-            int barricadeInAttackRage = -1;
+            int barricadeInAttackRange = -1;
             float closestBarricadeDistance = float.MaxValue;
 
             float3 collisionsDirection = float3.zero;
@@ -404,7 +404,7 @@ public class ZombieNavigationSystem : JobComponentSystem
                                     if (tmpNeighbourDistance < closestBarricadeDistance)
                                     {
                                         closestBarricadeDistance = tmpNeighbourDistance;
-                                        barricadeInAttackRage = barricadeNeighbourIndex;
+                                        barricadeInAttackRange = barricadeNeighbourIndex;
                                     }
                                 }
 
@@ -479,9 +479,9 @@ public class ZombieNavigationSystem : JobComponentSystem
 
                 collisionsOrBarricade = true;
             }
-            else if (barricadeInAttackRage > -1)
+            else if (barricadeInAttackRange > -1)
             {
-                foundTargetIndex = barricadeInAttackRage;
+                foundTargetIndex = barricadeInAttackRange;
                 foundTargetIsBarricade = true;
 
                 collisionsOrBarricade = true;

@@ -49,11 +49,11 @@ public class ParticleManager : MonoBehaviour
     /// <param name="startDelay">If we want start Delay</param>
     public void InstantiateParticleFX(ParticleFXType type, Vector3 position, Vector3 forward, float startDelay = 0f)
     {
-        Stack<FXParticle> _currentPool = GetpoolFromType(type);
+        Stack<FXParticle> currentPool = GetPoolFromType(type);
 
-        if (_currentPool != null && _currentPool.Count > 0)
+        if (currentPool != null && currentPool.Count > 0)
         {
-            FXParticle fX = _currentPool.Pop();
+            FXParticle fX = currentPool.Pop();
 
             fX.transform.position = position;
             fX.transform.rotation = Quaternion.LookRotation(forward);
@@ -69,10 +69,10 @@ public class ParticleManager : MonoBehaviour
     /// <param name="particle"></param>
     public void ReputParticleFXInPool(FXParticle particle)
     {
-        Stack<FXParticle> _currentPool = GetpoolFromType(particle.FXType);
+        Stack<FXParticle> currentPool = GetPoolFromType(particle.FXType);
 
         particle.gameObject.SetActive(false);
-        _currentPool.Push(particle);
+        currentPool.Push(particle);
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ public class ParticleManager : MonoBehaviour
     /// Return the right pool wich correspond to the right particle
     /// </summary>
     /// <param name="type"></param>
-    private Stack<FXParticle> GetpoolFromType(ParticleFXType type)
+    private Stack<FXParticle> GetPoolFromType(ParticleFXType type)
     {
         Stack<FXParticle> fXPool = null;
 

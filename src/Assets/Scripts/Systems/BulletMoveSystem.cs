@@ -57,14 +57,14 @@ public class BulletMoveSystem : JobComponentSystem
                 PlaySounds();
                 
                 
-                EntityQuery aliveZombiesquery = GetEntityQuery(ComponentType.ReadOnly<CharacterData>(),
+                EntityQuery allAgentsQuery = GetEntityQuery(ComponentType.ReadOnly<CharacterData>(),
                                                                 ComponentType.ReadOnly<UnitTransformData>(),
                                                                 ComponentType.ReadOnly<UnitCaracData>(),
                                                                 ComponentType.ReadOnly<RigidbodyData>());
 
-                NativeArray<UnitTransformData> agentTransformData =  aliveZombiesquery.ToComponentDataArray<UnitTransformData>(Allocator.TempJob);
-                NativeArray<UnitCaracData> agentCaracData =  aliveZombiesquery.ToComponentDataArray<UnitCaracData>(Allocator.TempJob);
-                NativeArray<Entity> agentEntities =  aliveZombiesquery.ToEntityArray(Allocator.TempJob);
+                NativeArray<UnitTransformData> agentTransformData =  allAgentsQuery.ToComponentDataArray<UnitTransformData>(Allocator.TempJob);
+                NativeArray<UnitCaracData> agentCaracData =  allAgentsQuery.ToComponentDataArray<UnitCaracData>(Allocator.TempJob);
+                NativeArray<Entity> agentEntities =  allAgentsQuery.ToEntityArray(Allocator.TempJob);
 
                 EntityQuery barricadesQuery = GetEntityQuery(ComponentType.ReadOnly<BarricadeTransformData>(),
                                                              ComponentType.ReadOnly<HealthData>());

@@ -7,7 +7,7 @@ using Unity.Mathematics;
 using UnityEngine;
 
 /// <summary>
-/// This system takes care of simple physics. The only physics forces made available at the moment is a character's current velocity, calculated by the UnitMovementSystem. 
+/// This system takes care of simple physics. The only physics forces made available at the moment is a character's current velocity, calculated by the ZombieNavigationSystem. 
 /// No other physics is needed in the game.
 /// </summary>
 [UpdateInGroup(typeof(SimulationSystemGroup))]

@@ -56,7 +56,7 @@ public class ResetSystem : JobComponentSystem
     }
 
     /// <summary>
-    /// Will reset a character in regard to its spawn position transform. Also sets it as being not dead and clears the target data. Also tells the ManagedCharacterSpawnSystem that a death should be counted for that entity.
+    /// Will reset a character in regard to its spawn position transform. Also sets it as being not dead and clears the target data. Also tells the DeathSystem that a death should be counted for that entity.
     /// </summary>
     [BurstCompile]
     public struct ResetAllCharactersJob : IJobForEachWithEntity<UnitTransformData, RigidbodyData, TargetData, AnimEventTriggerData, AnimTriggerData, TextureAnimatorData>

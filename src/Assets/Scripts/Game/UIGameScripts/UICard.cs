@@ -39,7 +39,7 @@ public class UICard : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
         InitCard();
     }
-    #endregion Unity methods
+    #endregion Unity Methods
 
 
 

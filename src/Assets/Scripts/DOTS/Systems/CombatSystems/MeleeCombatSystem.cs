@@ -308,7 +308,7 @@ public class MeleeCombatSystem : JobComponentSystem
 
         private void GiveDamageByDistance(DynamicBuffer<TargetDamageBufferElement> targetsBuffer, ref MeleeData meleeData, UnitTransformData attackerTransform, UnitCaracData attackerCaracData, float3 initialTargetPosition)
         {
-            int mintTargetIndex = -1;
+            int minTargetIndex = -1;
             float minDistance = float.MaxValue;
             int minDistanceBufferIndex = -1;
             float currentDistance = 0f;
@@ -317,7 +317,7 @@ public class MeleeCombatSystem : JobComponentSystem
             while (targetsBuffer.Length > 0 //Attacker has targets left
                 && meleeData.DamageLeft > 0) //Attacker has damage left to give
             {
-                mintTargetIndex = -1;
+                minTargetIndex = -1;
                 minDistance = float.MaxValue;
                 minDistanceBufferIndex = -1;
 
@@ -332,7 +332,7 @@ public class MeleeCombatSystem : JobComponentSystem
                     //We want to find the closest target
                     if (currentDistance < minDistance)
                     {
-                        mintTargetIndex = currentTargetIndex;
+                        minTargetIndex = currentTargetIndex;
                         minDistance = currentDistance;
                         minDistanceBufferIndex = i;
                     }
@@ -341,11 +341,11 @@ public class MeleeCombatSystem : JobComponentSystem
                 //Remove the closest target from the targets buffer
                 targetsBuffer.RemoveAt(minDistanceBufferIndex);
 
-                var targetTransform = AllAgentTransforms[mintTargetIndex]; //Get target transform
+                var targetTransform = AllAgentTransforms[minTargetIndex]; //Get target transform
 
-                var targetCaracData = AllAgentCaracData[mintTargetIndex]; //Get target caracteristics
+                var targetCaracData = AllAgentCaracData[minTargetIndex]; //Get target caracteristics
 
-                GiveDamageToTarget(mintTargetIndex, ref meleeData, attackerTransform.Position, attackerTransform.Forward, targetTransform.Position, targetTransform.Forward, targetCaracData.CollisionRadius, attackerCaracData.MeleeHitYOffset, attackerCaracData.HitParticleType); //Give damage to target
+                GiveDamageToTarget(minTargetIndex, ref meleeData, attackerTransform.Position, attackerTransform.Forward, targetTransform.Position, targetTransform.Forward, targetCaracData.CollisionRadius, attackerCaracData.MeleeHitYOffset, attackerCaracData.HitParticleType); //Give damage to target
             }
         }
 

@@ -41,5 +41,5 @@ public class UITabGroup : MonoBehaviour
             Tabs[i].Deselect();
         }
     }
-    #endregion Private Members
+    #endregion Private Methods
 }
