@@ -65,7 +65,7 @@ public class BarricadeCaracManager : MonoBehaviour
         barricadeCaracData.CollisionRadiusX = float.Parse(splittedRawCaracData[4], CultureInfo.InvariantCulture) - 0.01f;
         barricadeCaracData.CollisionRadiusZ = float.Parse(splittedRawCaracData[5], CultureInfo.InvariantCulture) - 0.01f;
 
-        barricadeCaracData.CanShootAbove = int.Parse(splittedRawCaracData[6]) == 1 ? true : false;
+        barricadeCaracData.CanShootAbove = int.Parse(splittedRawCaracData[6]) == 1;
 
         barricadeCaracData.TransformCenterXOffset = float.Parse(splittedRawCaracData[7], CultureInfo.InvariantCulture);
 

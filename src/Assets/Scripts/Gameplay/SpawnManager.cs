@@ -231,12 +231,12 @@ public class SpawnManager : MonoBehaviour
 
         var circleScale = _currentCharacterCaracRawData.AttackRange * 2f;
         SpawnRangeCircle.transform.localScale = new Vector3(circleScale, circleScale, 1f);
-        SpawnRangeCircle.SetActive(_currentCharacterCaracRawData.IsZombie ? false : true);
+        SpawnRangeCircle.SetActive(!_currentCharacterCaracRawData.IsZombie);
 
         DestroyBarricadeSpawnCursors();
 
         _spawnToolActive = true;
-        if (_currentCharacterCaracRawData.IsZombie == false)
+        if (!_currentCharacterCaracRawData.IsZombie)
         {
             ResetBrushSize();
         }
@@ -1108,7 +1108,7 @@ public class SpawnManager : MonoBehaviour
 
         _entityManager.AddComponentData(entity, new RigidbodyData());
 
-        this.InitUnitCaracDataForEntity(entity, carac, unitType);
+        InitUnitCaracDataForEntity(entity, carac, unitType);
 
         var unitTypeFilterData = new UnitTypeFilterData
         {
@@ -1153,7 +1153,7 @@ public class SpawnManager : MonoBehaviour
 
         _entityManager.AddComponentData(entity, new RigidbodyData());
 
-        this.InitUnitCaracDataForEntity(entity, carac, unitType);
+        InitUnitCaracDataForEntity(entity, carac, unitType);
 
         var unitTypeFilterData = new UnitTypeFilterData
         {
@@ -1279,7 +1279,7 @@ public class SpawnManager : MonoBehaviour
 
         TextureAnimatorData textureAnimatorData = new TextureAnimatorData();
         textureAnimatorData.TransitionProgress = -1f;
-        textureAnimatorData.UnitType = (int)this._currentCharacterType;
+        textureAnimatorData.UnitType = (int)_currentCharacterType;
         textureAnimatorData.TransitionDuration = 0.25f;
 
         textureAnimatorData.RandomNormalizedTime = UnityEngine.Random.Range(0f, 1f);
@@ -1292,7 +1292,7 @@ public class SpawnManager : MonoBehaviour
 
         UnitTransformData unitTransformData
             = new UnitTransformData(randomizedPosition, forward);
-        unitTransformData.UnitType = (int)this._currentCharacterType;
+        unitTransformData.UnitType = (int)_currentCharacterType;
         unitTransformData.Scale = 1f;
         _entityManager.AddComponentData(entity, unitTransformData);
 
@@ -1300,10 +1300,10 @@ public class SpawnManager : MonoBehaviour
 
         _entityManager.AddComponentData(entity, new RigidbodyData());
 
-        this.InitUnitCaracDataForEntity(entity, _currentCharacterCaracRawData, (int)this._currentCharacterType);
+        InitUnitCaracDataForEntity(entity, _currentCharacterCaracRawData, (int)_currentCharacterType);
 
         var unitTypeFilterData = new UnitTypeFilterData
-            { UnitType = (int)this._currentCharacterType };
+            { UnitType = (int)_currentCharacterType };
         _entityManager.AddSharedComponentData(entity, unitTypeFilterData);
 
         _entityManager.AddComponentData(entity, new CharacterData());
@@ -1316,9 +1316,9 @@ public class SpawnManager : MonoBehaviour
         _entityManager.AddComponentData(entity, new DeathCountData { });
 
 
-        if (this._currentCharacterCaracRawData.IsZombie == true)
+        if (_currentCharacterCaracRawData.IsZombie)
         {
-            _zombiesTotalCost += this._currentCharacterCaracRawData.UnitCost;
+            _zombiesTotalCost += _currentCharacterCaracRawData.UnitCost;
             _spawnedZombies.Add(cellID, entity);
             BattleController.Instance.NbZombiesSpawned += 1;
 
@@ -1328,13 +1328,13 @@ public class SpawnManager : MonoBehaviour
         }
         else
         {
-            _humansTotalCost += this._currentCharacterCaracRawData.UnitCost;
+            _humansTotalCost += _currentCharacterCaracRawData.UnitCost;
             _spawnedHumans.Add(cellID, entity);
             BattleController.Instance.NbHumansSpawned += 1;
 
             _entityManager.AddComponentData(entity, new HumanData());
 
-            if (_currentCharacterCaracRawData.IsMelee == true)
+            if (_currentCharacterCaracRawData.IsMelee)
             {
                 _entityManager.AddComponentData(entity, new MeleeData());
                 _entityManager.AddBuffer<TargetDamageBufferElement>(entity);
@@ -1411,15 +1411,15 @@ public class SpawnManager : MonoBehaviour
 
         BarricadeTransformData barricadeTransformData = new BarricadeTransformData
         {
-            BarricadeType = (int)this._currentBarricadeType,
+            BarricadeType = (int)_currentBarricadeType,
             Scale = 1f,
             PreventDrawing = false,
             DrawPosition = worldPosition,
             CenterPosition = worldPosition,
-            Forward = (float3)this._spawnCursorBarricade.transform.forward,
-            Right = (float3)this._spawnCursorBarricade.transform.right,
-            CollisionRadiusX = this._currentBarricadeCaracRawData.CollisionRadiusX,
-            CollisionRadiusZ = this._currentBarricadeCaracRawData.CollisionRadiusZ,
+            Forward = _spawnCursorBarricade.transform.forward,
+            Right = _spawnCursorBarricade.transform.right,
+            CollisionRadiusX = _currentBarricadeCaracRawData.CollisionRadiusX,
+            CollisionRadiusZ = _currentBarricadeCaracRawData.CollisionRadiusZ,
             CanShootAbove = _currentBarricadeCaracRawData.CanShootAbove,
             DeathParticleType = _currentBarricadeCaracRawData.DeathParticleType,
             BarricadeCost = _currentBarricadeCaracRawData.BarricadeCost
@@ -1434,7 +1434,7 @@ public class SpawnManager : MonoBehaviour
         _entityManager.AddComponentData(barricadeEntity, barricadeHealthData);
 
         var barricadeTypeFilterData = new BarricadeTypeFilterData
-            { BarricadeType = (int)this._currentBarricadeType };
+            { BarricadeType = (int)_currentBarricadeType };
         _entityManager.AddSharedComponentData(barricadeEntity, barricadeTypeFilterData);
 
         _barricadeTotalCost += _currentBarricadeCaracRawData.BarricadeCost;

@@ -36,7 +36,7 @@ public class UIBrushButton : MonoBehaviour, IPointerEnterHandler, IPointerExitHa
     {
         _uiGroup.SelectBrushSize(this);
         SpawnManager.Instance.SelectBrushSize(BrushSize);
-        FMODManager.Instance.PlaySound("event:/2D/UI/UI_Hover", default(Vector3));
+        FMODManager.Instance.PlaySound("event:/2D/UI/UI_Hover", Vector3.zero);
     }
 
     public void SelectFromGroup()

@@ -283,7 +283,7 @@ public class OptionsMenuController : MenuController
     {
         if (Time.unscaledTime - _lastTimePlayedSound > 0.075f)
         {
-            FMODManager.Instance.PlaySound("event:/2D/UI/UI_Hover", default(Vector3));
+            FMODManager.Instance.PlaySound("event:/2D/UI/UI_Hover", Vector3.zero);
             _lastTimePlayedSound = Time.unscaledTime;
         }
     }

@@ -54,7 +54,7 @@ public class SimpleButton : MonoBehaviour, IPointerEnterHandler, IPointerExitHan
     {
         if (_button.interactable)
         {
-            FMODManager.Instance.PlaySound("event:/2D/UI/UI_Click", default(Vector3));
+            FMODManager.Instance.PlaySound("event:/2D/UI/UI_Click", Vector3.zero);
         }
     }
 

@@ -252,7 +252,7 @@ public class MeleeCombatSystem : JobComponentSystem
                                             var targetTransformData = AllAgentTransforms[agentIndex];
                                             if (IsInSemiCircleRange(unitTransformData.Position, unitTransformData.Forward, targetTransformData.Position, unitCaracData.CollisionRadius + unitCaracData.AttackRange + targetCaracData.CollisionRadius))
                                             {
-                                                targetsBuffer.Add((TargetDamageBufferElement)agentIndex);
+                                                targetsBuffer.Add(agentIndex);
                                             }
                                         }
 
@@ -267,7 +267,7 @@ public class MeleeCombatSystem : JobComponentSystem
 
                                                 if (IsInSemiCircleRange(unitTransformData.Position, unitTransformData.Forward, targetTransformData.Position, unitCaracData.CollisionRadius + unitCaracData.AttackRange + targetCaracData.CollisionRadius))
                                                 {
-                                                    targetsBuffer.Add((TargetDamageBufferElement)next);
+                                                    targetsBuffer.Add(next);
                                                 }
                                             }
                                         }
@@ -324,7 +324,7 @@ public class MeleeCombatSystem : JobComponentSystem
                 //Go through all targets in the targets buffer
                 for (int i = 0; i < targetsBuffer.Length; i++)
                 {
-                    currentTargetIndex = (int)targetsBuffer[i];
+                    currentTargetIndex = targetsBuffer[i];
 
                     //Target distance relative to the initial target position
                     currentDistance = math.distance(initialTargetPosition, AllAgentTransforms[currentTargetIndex].Position);

@@ -127,7 +127,7 @@ public class BulletRendererSystem : JobComponentSystem
             for (int i = 0; i < bulletTransformData.Length; i++)
             {
                 BulletTransformData dat = bulletTransformData[i];
-                if (dat.PreventDrawing == true)
+                if (dat.PreventDrawing)
                 {
                     continue;
                 }
