@@ -142,7 +142,7 @@ public class BattleTests : GameTest
     }
 
     [Fact]
-    public void HumansTargetTheNearestZombie()
+    public void HumansTargetTheNearestZombieAndASniperBulletHurtsItOnce()
     {
         Place("Baby", "Baby", (258, 262));
         Place("Humans", "H_Ranged_Sniper", (258, 255));
@@ -152,6 +152,39 @@ public class BattleTests : GameTest
 
         var target = Get<TargetData>(Humans.Single());
         Assert.True(math.distance(new float3(262.5f, 0f, 246.5f), target.TargetPosition) < 0.5f);
+
+        // The sniper's bullet pierces the zombie it kills, and hurts it once.
+        Player.RunUntil(() => Zombies.Any(z => Get<HealthData>(z).HealthValue <= 0), 600);
+        Assert.Equal(70 - 120, Zombies.Min(z => Get<HealthData>(z).HealthValue));
+    }
+
+    [Fact]
+    public void AShotgunFansItsBulletsEvenlyAroundItsTargetAndTheMapsEdgeStopsThem()
+    {
+        Place("Baby", "Baby", (12, 250));
+        Place("Humans", "H_Ranged_Shotgun", (4, 250));
+        Place("Zombies", "Z_Walker_Hobo", (0, 250));
+        StartBattle();
+
+        var bullets = With<BulletTransformData>();
+        Player.RunUntil(() => bullets.Any(b => !Get<BulletTransformData>(b).IsSleeping), 600);
+        var aim = Get<TargetData>(Humans.Single()).TargetPosition - Get<UnitTransformData>(Humans.Single()).Position;
+        var angles = bullets.Select(b => Get<BulletTransformData>(b)).Where(b => !b.IsSleeping)
+            .Select(b => System.MathF.Atan2(aim.x * b.Forward.z - aim.z * b.Forward.x, aim.x * b.Forward.x + aim.z * b.Forward.z) * 180f / System.MathF.PI)
+            .OrderBy(a => a).ToArray();
+        Assert.Equal(5, angles.Length);
+        Assert.Equal(0f, angles[2], 1);
+        Assert.Equal(-angles[0], angles[4], 1);
+        Assert.InRange(angles[4], 9f, 12f);
+
+        // The pellets that miss fly west and stop as they leave the grid.
+        float west = float.MaxValue;
+        Player.RunUntil(() =>
+        {
+            west = bullets.Select(b => Get<BulletTransformData>(b).LastFrameDetectionEndPoint.x).Append(west).Min();
+            return bullets.All(b => Get<BulletTransformData>(b).IsSleeping);
+        }, 120);
+        Assert.True(west > -0.1f, $"a bullet flew on to x = {west}");
     }
 
     [Fact]
@@ -256,9 +289,13 @@ public class BattleTests : GameTest
         });
         Assert.All(With<BulletTransformData>(), b => Assert.True(Get<BulletTransformData>(b).IsSleeping));
 
+        // Tab within the end panel's delay: the battle just reset shows no panel and its time runs on.
         StartBattle();
-        Player.RunUntil(() => Player.IsShown("EndGamePanel"));
-        Assert.Equal(9, BattleController.Instance.NbZombiesDead);
+        Player.RunUntil(() => BattleController.Instance.NbZombiesDead == 9);
+        Player.Press(KeyCode.Tab);
+        Engine.Steps(120);
+        Assert.False(Player.IsShown("EndGamePanel"));
+        Assert.Equal(1f, Time.timeScale);
     }
 }
 

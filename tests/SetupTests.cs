@@ -121,10 +121,13 @@ public class SetupTests : GameTest
         Player.PointAt(Player.Cell(254, 250));
         Input.SetMouseButton(0, true);
         Engine.Step();
+        // Dragged too far, then back: the cursors follow the line.
+        Input.SetMousePosition(Camera.main.WorldToScreenPoint(Player.Cell(262, 250)));
+        Engine.Step();
         Input.SetMousePosition(Camera.main.WorldToScreenPoint(Player.Cell(260, 250)));
         Engine.Step();
         var cursors = SpawnManager.Instance.GetComponentsInChildren<MeshRenderer>();
-        Assert.Equal(7, cursors.Length);
+        Assert.Equal(Enumerable.Range(254, 7), cursors.Select(c => Mathf.RoundToInt(c.transform.position.x - 0.5f)).OrderBy(x => x));
         Assert.Equal(1, cursors.Count(c => c.material.name == "NonValid"));
         Assert.Equal("NonValid", cursors.Single(c => Mathf.RoundToInt(c.transform.position.x - 0.5f) == 256).material.name);
         Input.SetMouseButton(0, false);

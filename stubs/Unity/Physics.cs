@@ -117,6 +117,7 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public Material material;
+        public Material sharedMaterial => material;
     }
 
     public class MeshRenderer : Renderer { }
@@ -124,6 +125,7 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh mesh;
+        public Mesh sharedMesh => mesh;
     }
 
     /// <summary>Draws nothing: counts the instances it is handed per frame, by mesh.</summary>

@@ -11,6 +11,7 @@ public class BattleController : MonoBehaviour
     private bool _cinemaMode;
     private EndGameType _lastEndGameType;
     private float _endGameUIPanelDisplayDelay = 1.5f;
+    private Coroutine _endGamePanelCoroutine;
 
     [HideInInspector]
     public bool GamePaused;
@@ -199,7 +200,7 @@ public class BattleController : MonoBehaviour
     public void TriggerEndGame(EndGameType endGameType)
     {
         BattleEnded = true;
-        StartCoroutine(DisplayEndGamePanelCoroutine(endGameType));
+        _endGamePanelCoroutine = StartCoroutine(DisplayEndGamePanelCoroutine(endGameType));
         _lastEndGameType = endGameType;
     }
 
@@ -221,6 +222,10 @@ public class BattleController : MonoBehaviour
 
     private void ResetBattleData()
     {
+        if (_endGamePanelCoroutine != null)
+        {
+            StopCoroutine(_endGamePanelCoroutine);
+        }
         CameraManager.Instance.InitCameraPosition();
         BattleEnded = false;
         BattleStarted = false;

@@ -511,7 +511,7 @@ public class SpawnManager : MonoBehaviour
             var numberOfCursorsInExcess = _spawnCursorChildBarricades.Count - numberOfCursorsRequired;
             for (var i = 0; i < numberOfCursorsInExcess; i++)
             {
-                GameObject barricadeCursorToDestroy = _spawnCursorChildBarricades[0];
+                GameObject barricadeCursorToDestroy = _spawnCursorChildBarricades[_spawnCursorChildBarricades.Count - 1];
                 _spawnCursorChildBarricades.Remove(barricadeCursorToDestroy);
                 Destroy(barricadeCursorToDestroy);
             }

@@ -90,14 +90,14 @@ public class BarricadeRendererSystem : JobComponentSystem
                 var barricade = GameObject.Instantiate(renderData.ObjectPrefab);
                 MeshRenderer rend = barricade.GetComponentInChildren<MeshRenderer>();
                 MeshFilter meshFilter = barricade.GetComponentInChildren<MeshFilter>();
-                var mat = rend.material;
+                var mat = rend.sharedMaterial;
 
 
                 DataPerBarricadeType dataPer =  new DataPerBarricadeType()
                                                 {
                                                         BarricadeType            = type,
                                                         Material                 = mat,
-                                                        Mesh                     = meshFilter.mesh,
+                                                        Mesh                     = meshFilter.sharedMesh,
                                                         MeshLOD1                 = renderData.LOD1,
                                                         MeshLOD2                 = renderData.LOD2,
                                                 };

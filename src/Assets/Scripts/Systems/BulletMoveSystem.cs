@@ -250,7 +250,8 @@ public class BulletMoveSystem : JobComponentSystem
                                                         UnitTransformData otherAgentTransformData = AllAgentTransforms[currentValueFromMatrix];
 
                                                         if (math.distance(currentPositionToTest, otherAgentTransformData.Position)
-                                                            < bulletTransformData.DetectionRadius + otherAgentCaracData.CollisionRadius)
+                                                            < bulletTransformData.DetectionRadius + otherAgentCaracData.CollisionRadius
+                                                            && AllAgentHealthData[AllAgentEntities[currentValueFromMatrix]].HealthValue > 0)
                                                         {
 
                                                                 if (bulletTransformData.BulletZoneEffectRadius > 0)
@@ -434,8 +435,8 @@ public class BulletMoveSystem : JobComponentSystem
 
                 int2 GetWorldCellIndexFromWorldPosition(float3 worldPosition)
                 {
-                        int cellIndexX = (int) (worldPosition.x / CellHelpers.CellSize);
-                        int cellIndexZ = (int) (worldPosition.z / CellHelpers.CellSize);
+                        int cellIndexX = (int) math.floor(worldPosition.x / CellHelpers.CellSize);
+                        int cellIndexZ = (int) math.floor(worldPosition.z / CellHelpers.CellSize);
 
                         return new int2(cellIndexX, cellIndexZ);
                 }

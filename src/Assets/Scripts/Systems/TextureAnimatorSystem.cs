@@ -79,8 +79,8 @@ public class TextureAnimatorSystem : JobComponentSystem
             }
 
             var character = GameObject.Instantiate(CharacterPrefabManager.Instance.GetCharacterPrefab(type));
-            Material material = character.GetComponentInChildren<MeshRenderer>().material;
-            Mesh mesh = character.GetComponentInChildren<MeshFilter>().mesh;
+            Material material = character.GetComponentInChildren<MeshRenderer>().sharedMaterial;
+            Mesh mesh = character.GetComponentInChildren<MeshFilter>().sharedMesh;
             _drawersPerUnitType.Add(type, new InstancedMeshDrawer(mesh, material));
             GameObject.Destroy(character);
         }

@@ -34,6 +34,8 @@ public class CollisionDataSystem : JobComponentSystem
     {
         if (BattleController.Instance == null || BattleController.Instance.GameState != GameState.Battle)
         {
+            // Out of battle, release the last battle frame's matrices: they are allocated for one frame's jobs
+            OnStopRunning();
             return inputDeps;
         }
 

@@ -55,6 +55,8 @@ public class DeathSystem : JobComponentSystem
         
         if (!_refInit || !BattleController.Instance.HumanDeathQueue.IsCreated)
         {
+            // Release the queues of a previous BattleController before new ones replace them
+            OnStopRunning();
             InitReferences();
         }
         if (BattleController.Instance == null || BattleController.Instance.GameState != GameState.Battle)

@@ -63,13 +63,13 @@ public class BulletRendererSystem : JobComponentSystem
             UnityEngine.Object.Instantiate(BulletManager.Instance.GetBulletPrefab(type).GetComponentInChildren<SimpleMeshRenderingDataWrapper>().Value.ObjectPrefab);
         MeshRenderer meshRenderer = objectPrefabTemp.GetComponentInChildren<MeshRenderer>();
         MeshFilter meshFilter = objectPrefabTemp.GetComponentInChildren<MeshFilter>();
-        Material material = meshRenderer.material;
+        Material material = meshRenderer.sharedMaterial;
         
         DataPerBulletType dataPerBulletType = new DataPerBulletType
         {
             BulletType = type,
             Material = material,
-            Mesh = meshFilter.mesh
+            Mesh = meshFilter.sharedMesh
         };
         
         dataPerBulletType.Drawer = new InstancedBulletDrawer(dataPerBulletType, dataPerBulletType.Mesh);

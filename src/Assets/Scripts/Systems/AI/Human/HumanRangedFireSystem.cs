@@ -149,7 +149,7 @@ public class HumanRangedFireSystem : JobComponentSystem
                         }
 
                         //Determine angle between the different bullets
-                        float minAngle = math.radians(-humanRangedData.FireAngle);
+                        float minAngle = math.radians(-humanRangedData.FireAngle + humanRangedData.FireAngle / humanRangedData.NbBulletsToFire);
                         float angleBetweenBullets = math.radians(humanRangedData.FireAngle * 2 / humanRangedData.NbBulletsToFire);
 
                         //We calculate a rotation to make the first bullet follow the next equation : current minimum angle + sum of angle increaments for each bullet that is fired before
